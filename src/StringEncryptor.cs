@@ -3,6 +3,7 @@ using System.Text;
 using System.Security.Cryptography;
 
 using VALRELIO.Runtime.Common;
+using RSA = VALRELIO.Runtime.Common.RSA;
 
 namespace VALRELIO.Services.FileService
 {

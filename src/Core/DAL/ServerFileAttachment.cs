@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using VALRELIO.Runtime.Common;
 using VALRELIO.Services.GSqlWraper;
 
 namespace VALRELIO.Services.FileService.Core.DAL

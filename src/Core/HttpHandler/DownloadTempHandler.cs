@@ -6,8 +6,6 @@ using System.Threading;
 using System.Web;
 using System.Web.SessionState;
 using VALRELIO.Runtime.Common.Logging;
-using VALRELIO.Runtime.Common.Security;
-using VALRELIO.Runtime.Common.Security.Encryption;
 using VALRELIO.Services.AccessGate.Api;
 
 namespace VALRELIO.Services.FileService.Core.HttpHandler

@@ -12,7 +12,6 @@ using VALRELIO.Services.FileService;
 using VALRELIO.Services.FileService.Core.DAL;
 
 using VALRELIO.Services;
-using VALRELIO.Services.FileService.Core.Log;
 using VALRELIO.Runtime.Common;
 using VALRELIO.Runtime.Common.Logging;
 
