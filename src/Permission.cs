@@ -16,7 +16,7 @@ namespace VALRELIO.Services.FileService
 
          internal const string PERMISSION_CACHE_KEY_PREFIX = "Cache.Fs.Permission.Key.";
 
-         internal const string PERMISSION_3DES_KEY_BASE64_ALOG_0601 = "<BASE64_3DES_KEY_PLACEHOLDER>";
+         internal const string PERMISSION_3DES_KEY_BASE64_ALOG_0601 = "jh3W/fXCd593ow/VNOiKCwSl2fxwR9SmnqjycVg0L+o=";
 
          internal static string CreateDownloadTempRandomString(string filePathName, string algo)
          {

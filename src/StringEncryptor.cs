@@ -17,15 +17,15 @@ namespace VALRELIO.Services.FileService
         /// ClientPri & ClientPub 
         /// Save in Client App.config
         /// </summary>
-        private const string FILE_CLIENT_RSA_PUBLIC_KEY = "<RSAKeyValue><Modulus>pNVOpGHes1Q1zZh7LRp6O1q63R5uWPBOZ0F3bXpPU+WurB5QsvSYuM5v+cvVsQAUZRFH0zg+CCzA3e8XAWpN+w==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
-        private const string FILE_CLIENT_RSA_PRIVATE_KEY = "<RSAKeyValue>CLIENT_RSA_PRIVATE_KEY_PLACEHOLDER</RSAKeyValue>";
+        private const string FILE_CLIENT_RSA_PUBLIC_KEY = "<RSAKeyValue><Modulus>kC6cXTld8CMfnN9QphcxEdynWOsZq/+uQPiY0qPd28g2YPFMQn0G2al0LOqeCZylpfkqF2IEkeQ05EtrcbYJVQ==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+        private const string FILE_CLIENT_RSA_PRIVATE_KEY = "<RSAKeyValue><Modulus>kC6cXTld8CMfnN9QphcxEdynWOsZq/+uQPiY0qPd28g2YPFMQn0G2al0LOqeCZylpfkqF2IEkeQ05EtrcbYJVQ==</Modulus><Exponent>AQAB</Exponent><P>nKWmKoR6AatBUDBcXIqiX09gRQUQSsqGisddCrj630k=</P><Q>66EOI1pY0Eve/2g9qNOPiS6cQ3szOxuXKH/1dXty/a0=</Q><DP>nBQEu6phslYDbrWw4VgUruh04HBKKmseoRpBX1SuSlk=</DP><DQ>lQJ782V+RvPEKVbdr3djDUj5rz8pLdcL56PMMaiJFt0=</DQ><InverseQ>Kukxr9k1CHR/9F1c+j84MHFml1Aw/VOR4gzNTirZSAA=</InverseQ><D>SWRwk8Ov3Z0DaocCNol3oPAA/3ItDzCHMutYX2CqfkUUOqbxlyn84ZON2zFrhVZAEyq11obfU/En6Q+MLxWeAQ==</D></RSAKeyValue>";
         
         /// <summary>
         ///  ServerPri & ServerPub 
         ///  Save in Server App.config
         /// </summary>
-        private const string FILE_SERVER_RSA_PUBLIC_KEY = "<RSAKeyValue><Modulus>z68LTPSMiyBWb4cHT/PI+U0lShvltzykN4Q7cv1g67IGI9w/0QmEJTfabp8fjU3RO6pnCV00/BXQ8zdG/eO3Sw==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
-        private const string FILE_SERVER_RSA_PRIVATE_KEY = "<RSAKeyValue>SERVER_RSA_PRIVATE_KEY_PLACEHOLDER</RSAKeyValue>";
+        private const string FILE_SERVER_RSA_PUBLIC_KEY = "<RSAKeyValue><Modulus>k89BXj5mNofl/23BkVsp0Gr/iXKqTaKuaqgathsNILZAVpWaWxRRaVhOnO+tCah4YCzQ/sTN/qd3KyHz8IT04Q==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+        private const string FILE_SERVER_RSA_PRIVATE_KEY = "<RSAKeyValue><Modulus>k89BXj5mNofl/23BkVsp0Gr/iXKqTaKuaqgathsNILZAVpWaWxRRaVhOnO+tCah4YCzQ/sTN/qd3KyHz8IT04Q==</Modulus><Exponent>AQAB</Exponent><P>m42mq3uqErrUfXzVVirPHMoxaDYsVzVzicTlKdezUE8=</P><Q>80F/C1HMmxd+dntCxtyBYuORyuU5gLO88MNj9Wkqa88=</Q><DP>bWtS1kWC+PHbDvqExrwOPF4uKvQQdLfwsfSCjtBgHhk=</DP><DQ>YkhxOzKWl4cbimVs6ooHINxPeIm6/Pwh96kKRwpxoFM=</DQ><InverseQ>X+0Coo7svxkxsUtGu8NnDPFwg8RjohPXT57gFvWtsy4=</InverseQ><D>FyT+4Vj3/FXvR73R74bM11vJw6X20M1GbmEAPb+ioJpqqgB1Kzmh4gXumZ0/aX6I7LbpCC9YbSgCiyVUuGSA2Q==</D></RSAKeyValue>";
 
         /// <summary>
         /// 将长整体（文件ID）加密成3DES的加密Key值

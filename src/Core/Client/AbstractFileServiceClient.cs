@@ -24,7 +24,7 @@ namespace VALRELIO.Services.FileService.Core.Client
         protected const string PERMISSION_ALGO_FORMS_ATUH = "0602";
 
         //策略二，校验三次密文
-        protected const string PERSSION_3DES_KEY_BASE64_ALOG_0601 = "REPLACE_WITH_3DES_KEY_BASE64";
+        protected const string PERSSION_3DES_KEY_BASE64_ALOG_0601 = "jh3W/fXCd593ow/VNOiKCwSl2fxwR9SmnqjycVg0L+o=";
         #endregion
 
         protected abstract Stream DownloadFile(DownloadFileParameterInfo parameterInfo);

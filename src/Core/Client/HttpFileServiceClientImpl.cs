@@ -388,7 +388,7 @@ namespace VALRELIO.Services.FileService.Core.Client
             walker.Form.Add("AppNamespace", parameterInfo.AppNamespace);
 
             //扩展属性
-            walker.Form.Add("FileExtentAttribute", parameterInfo.FileExtentAttribute ?? string.Empty);
+            walker.Form.Add("FileExtendAttribute", parameterInfo.FileExtentAttribute ?? string.Empty);
 
             //文件描述
             walker.Form.Add("FileDesc", parameterInfo.FileDesc ?? string.Empty);

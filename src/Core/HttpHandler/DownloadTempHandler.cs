@@ -212,7 +212,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
             IGTPLog log = VALRELIOLogManager.GetLogger(typeof(DownloadTempHandler));
             try
             {
-                string filePath = "";
+                string filePath = fileInfo.FileSavePathNameOnDisk;
                 // 设置加密解密相关信息
                 var isEncFile = fileInfo.FileEncryptAlgo == ConstDefine.ALGORITHM_RANDOM_NUMBER;
                 var encKeyLen = !string.IsNullOrEmpty(fileInfo.FileEncryptParam) ? int.Parse(fileInfo.FileEncryptParam) : -1;
