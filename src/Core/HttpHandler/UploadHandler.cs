@@ -94,7 +94,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                 {
                     Directory.CreateDirectory(saveDirPath);
                 }
-                StreamWriter sw = new StreamWriter(SavePath, true);
+                StreamWriter sw = new StreamWriter(new FileStream(SavePath, FileMode.OpenOrCreate, FileAccess.Write));
                 int fileLength = file.ContentLength;
                 byte[] fileData = new byte[fileLength];
                 file.InputStream.Read(fileData, 0, fileLength);
@@ -114,6 +114,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                 }
 
                 // write to file
+                sw.BaseStream.Seek(0, SeekOrigin.End);
                 sw.BaseStream.Write(fileData, 0, fileLength);
 
                 sw.Close();
@@ -149,9 +150,6 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
             string fileID = HttpContext.Current.Request.Form["FileID"];
             string Finished = HttpContext.Current.Request.Form["Finished"];
 
-            fileInfo.FileHash = context.Request.Form["FileHash"] ?? String.Empty;
-            fileInfo.FileHashAlgo = context.Request.Form["FileHashAlgo"] ?? String.Empty;
-
             // 对于已存在的文件（客户端进行断点续传,前次已有数据），获取分块数据中的偏移位置
             long PartPosition = -1;
             string partPstn = context.Request.Form["PartPosition"];
@@ -164,6 +162,8 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
             try
             {
                 fileInfo = sf.GetSingleFileInfo(Convert.ToInt64(fileID));
+                fileInfo.FileHash = context.Request.Form["FileHash"] ?? String.Empty;
+                fileInfo.FileHashAlgo = context.Request.Form["FileHashAlgo"] ?? String.Empty;
 
                 string saveToFileName = SavePartFileData(context, fileInfo, PartPosition, ref ret, ref err, ref msg);
 
