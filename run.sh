@@ -52,7 +52,6 @@ start_db() {
 
 start_web() {
     fastcgi-mono-server4 /applications=/:"$top/web" /socket=tcp:127.0.0.1:$fcgi_port >"$run/fastcgi.log" 2>&1 &
-    echo $! >"$run/fastcgi.pid"
     mkdir -p "$run/nginx"
     cat >"$run/nginx.conf" <<CONF
 user root;
@@ -82,11 +81,9 @@ CONF
 }
 
 stop_all() {
-    for pid in "$run/nginx.pid" "$run/fastcgi.pid" "$run/db.pid"; do
-        [ -f "$pid" ] && kill "$(cat "$pid")" 2>/dev/null || true
-        rm -f "$pid"
-    done
-    wait
+    [ -f "$run/nginx.pid" ] && kill "$(cat "$run/nginx.pid")" 2>/dev/null || true
+    kill $(jobs -p) 2>/dev/null || true
+    wait || true
 }
 
 start() {
