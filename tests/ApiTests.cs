@@ -135,7 +135,7 @@ namespace VALRELIO.Services.FileService.Tests
 
             GetFileInfoResult info = client.GetFileInformation(new GetFileInfoParameterInfo { Id = id, GetTheDiskFileMD5 = true });
             Assert.True(info.IsSuccess, info.ErrorMessage);
-            Assert.Equal(BitConverter.ToString(System.Security.Cryptography.MD5.Create().ComputeHash(content)).Replace("-", ""), info.Data.ServerFileMD5);
+            Assert.Equal(Host.Md5Hex(content), info.Data.ServerFileMD5);
 
             Assert.Throws<VALRELIOFileServiceClientException>(() => new DefaultFileServiceClient(new IpPort { IpAddress = "127.0.0.1", Port = 9 }, false));
         }

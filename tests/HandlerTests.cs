@@ -112,7 +112,7 @@ namespace VALRELIO.Services.FileService.Tests
 
             var plain = Xml(Get("information.ashx?act=2&GetMD5=1&FileID=" + fileId + "&ViewGuid=" + viewGuid + "&key=" + InfoKey(fileId)));
             Assert.Equal("info.txt", plain.Attr("OrigName"));
-            Assert.Equal(BitConverter.ToString(System.Security.Cryptography.MD5.Create().ComputeHash(content)).Replace("-", ""), plain.Attr("ServerFileMD5"));
+            Assert.Equal(Md5Hex(content), plain.Attr("ServerFileMD5"));
 
             var prepared = Xml(Get("information.ashx?act=10&OrigName=next.txt"));
             Assert.Equal("10", prepared.Attr("Ret"));

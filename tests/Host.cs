@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -51,7 +50,7 @@ namespace VALRELIO.Services.FileService.Tests
             return Client.PostAsync(url, content).Result;
         }
 
-        /// <summary>The root element of an XML answer; its data element is Data().</summary>
+        /// <summary>The root element of an XML answer; Attr reads the root's attributes, then its data element's.</summary>
         public static XElement Xml(HttpResponseMessage response)
         {
             return XElement.Parse(response.Content.ReadAsStringAsync().Result);
@@ -110,6 +109,12 @@ namespace VALRELIO.Services.FileService.Tests
         {
             byte[] desKey = RSA.RSADecryptByteArray(answer.Attr("FormDataEncryptKey"), StringEncryptor.ClientPri);
             return RSA.Decrypt_3DES(answer.Attr(name), desKey);
+        }
+
+        /// <summary>The MD5 in the server's form: 32 upper-case hex digits.</summary>
+        public static string Md5Hex(byte[] content)
+        {
+            return BitConverter.ToString(System.Security.Cryptography.MD5.Create().ComputeHash(content)).Replace("-", "");
         }
 
         public static byte[] Utf8(string text)

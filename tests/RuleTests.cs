@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.IO;
-using System.Security.Cryptography;
 using VALRELIO.Services.FileService.Core.DAL;
 using VALRELIO.Services.GSqlWraper;
 using Xunit;
@@ -142,7 +141,7 @@ namespace VALRELIO.Services.FileService.Tests
             new Random(2).NextBytes(content);
             string large = Path.GetTempFileName();
             File.WriteAllBytes(large, content);
-            Assert.Equal(BitConverter.ToString(MD5.Create().ComputeHash(content)).Replace("-", ""), FileManager.GetFileMD5(large));
+            Assert.Equal(Host.Md5Hex(content), FileManager.GetFileMD5(large));
         }
     }
 }
