@@ -96,7 +96,7 @@ namespace VALRELIO.Services.FileService
             {
                 if (_isDevelopmentEnvioment == null)
                 {
-                    _isDevelopmentEnvioment = true;
+                    bool isDevelopmentEnvioment = true;
                     string value = ConfigurationManager.AppSettings["VALRELIODevelopmentEnvioment"] ?? string.Empty;
                     if (
                         value.ToLower() == "true"
@@ -105,6 +105,7 @@ namespace VALRELIO.Services.FileService
                         )
                     {
                         // on Development environment
+                        _isDevelopmentEnvioment = true;
                         return true;
                     }
                     string theFileStorageDirectoryOnProductionEnv = null;
@@ -119,9 +120,10 @@ namespace VALRELIO.Services.FileService
                         if (Directory.Exists(theFileStorageDirectoryOnProductionEnv) && File.Exists(filePathVALRELIOConfig))
                         {
                             // on Production environment," AND "is a Pre- installed system."
-                            _isDevelopmentEnvioment = false;
+                            isDevelopmentEnvioment = false;
                         }
                     }
+                    _isDevelopmentEnvioment = isDevelopmentEnvioment;
                 }
                 return _isDevelopmentEnvioment.Value;
             }

@@ -517,7 +517,7 @@ namespace VALRELIO.Services.FileService
             if (!System.IO.File.Exists(defualtMimeMapFileName))
                 return map;
 
-            var defaultMimeMaps = mimeMapsConfigSerializer.Deserialize(System.IO.File.OpenRead(defualtMimeMapFileName)) as List<MimeMap>;
+            var defaultMimeMaps = mimeMapsConfigSerializer.Deserialize(new System.IO.MemoryStream(System.IO.File.ReadAllBytes(defualtMimeMapFileName))) as List<MimeMap>;
             // Extensions are stored lower-cased, so lookups must lower-case the extension first.
             defaultMimeMaps.ForEach(mime =>
             {
@@ -527,7 +527,7 @@ namespace VALRELIO.Services.FileService
             var customerMimeMapFileName = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"Bin\Resource\User\VALRELIO.Services.FileService.MimeMaps.xml");
             if (System.IO.File.Exists(customerMimeMapFileName))
             {
-                var customMimeMaps = mimeMapsConfigSerializer.Deserialize(System.IO.File.OpenRead(customerMimeMapFileName)) as List<MimeMap>;
+                var customMimeMaps = mimeMapsConfigSerializer.Deserialize(new System.IO.MemoryStream(System.IO.File.ReadAllBytes(customerMimeMapFileName))) as List<MimeMap>;
                 customMimeMaps.ForEach(mime =>
                 {
                     // NameValueCollection.Add appends to an existing key instead of replacing it.
@@ -724,7 +724,7 @@ namespace VALRELIO.Services.FileService
                     // ":AppFiles\a".
                     if (sepPos < 0)
                         sepPos = pathAtServer.IndexOf(@"/");
-                    string driver = pathAtServer.Substring(1, sepPos - 1);
+                    string driver = sepPos < 0 ? pathAtServer.Substring(1) : pathAtServer.Substring(1, sepPos - 1);
                     // The configured list is wrapped in commas and always has AppFiles added. The
                     // named folder is looked up in it case-insensitively. A folder not found there
                     // gives null.
@@ -832,12 +832,12 @@ namespace VALRELIO.Services.FileService
             
             ServerFileInfo oldFile;
 
-            oldFile = GetFileInformation(sourceFileID);
-
-            existFilePathName = oldFile.FileSavePathNameOnDisk;
-
             try
             {
+                oldFile = GetFileInformation(sourceFileID);
+
+                existFilePathName = oldFile.FileSavePathNameOnDisk;
+
                     // The caller must prove view access by supplying the source's ViewGUID before
                     // anything is copied.
                     if (oldFile.ViewGUID != sourceFileViewGuid)

@@ -81,6 +81,8 @@ namespace VALRELIO.Services.FileService.Tests
             Assert.EndsWith("(" + added.FileID + ").z", copy.ServerFileName);
             Assert.Equal("on disk", File.ReadAllText(FileManager.GetFileInformation(copy.FileID).FileSavePathNameOnDisk));
             Assert.Null(FileManager.PhysicalCopy(added.FileID, "wrong", "OtherApp", "copy", "c:1", out failMessage));
+            Assert.Null(FileManager.PhysicalCopy(-7, "", "OtherApp", "copy", "c:1", out failMessage));
+            Assert.NotEmpty(failMessage);
 
             Assert.Equal(-1, FileManager.SetFileActive(false, added.FileID, "wrong"));
             Assert.Equal(0, FileManager.SetFileActive(false, added.FileID, added.EditGUID));

@@ -137,6 +137,8 @@ namespace VALRELIO.Services.FileService.Tests
             var wrongView = Xml(Get("information.ashx?act=2&FileID=" + fileId + "&ViewGuid=wrong"));
             Assert.Equal("0", wrongView.Attr("Ret"));
             Assert.Equal("-1", wrongView.Attr("FileID"));
+            Assert.Equal("0", wrongView.Attr("FileSize"));
+            Assert.Equal("", wrongView.Attr("OrigName"));
 
             var unfinished = Xml(Post("upload.ashx", EncryptedUploadFields(NewDesKey(), Fields("act", "1", "FileSize", "2"), Fields("OrigName", "u.txt")), "u.txt", Utf8("u")));
             var unfinishedInfo = Xml(Get("information.ashx?act=2&FileID=" + unfinished.Attr("FileID") + "&ViewGuid=" + Decrypt(unfinished, "ViewGuid")));
@@ -227,7 +229,10 @@ namespace VALRELIO.Services.FileService.Tests
             var uploaded = BrowserUpload("range.txt", Utf8("0123456789"));
             string query = "download.ashx?FileID=" + uploaded.Attr("FileID") + "&viewGUID=" + uploaded.Attr("ViewGuid");
             Assert.Equal("0123456789", Get(query).Content.ReadAsStringAsync().Result);
-            Assert.Equal("6789", Get(query, rangeFrom: 6).Content.ReadAsStringAsync().Result);
+            var resumed = Get(query, rangeFrom: 6);
+            Assert.Equal(HttpStatusCode.PartialContent, resumed.StatusCode);
+            Assert.Equal("bytes 6-9/10", Header(resumed, "Content-Range"));
+            Assert.Equal("6789", resumed.Content.ReadAsStringAsync().Result);
             Assert.Equal(HttpStatusCode.NotFound, Get("download.ashx?FileID=" + uploaded.Attr("FileID") + "&viewGUID=wrong").StatusCode);
         }
 
@@ -239,6 +244,7 @@ namespace VALRELIO.Services.FileService.Tests
             var refused = Xml(Post("delete.ashx", Fields("act", "3", "FileID", fileId, "EditGuid", "wrong")));
             Assert.Equal("0", refused.Attr("Ret"));
             Assert.Equal("3", refused.Attr("Err"));
+            Assert.Equal("", refused.Attr("OrigName"));
 
             Assert.Equal("3", Xml(Post("delete.ashx", Fields("act", "3", "FileID", fileId, "EditGuid", uploaded.Attr("EditGuid")))).Attr("Ret"));
             Assert.Equal(1, FileManager.GetFileInformation(long.Parse(fileId)).Deleted);

@@ -262,6 +262,12 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                             err = "0";
                             msg = "";
                         }
+                        else
+                        {
+                            ret = "0";
+                            err = "1";
+                            msg = "文件信息未能写入数据库，请联系管理员！";
+                        }
                     }
                     
 

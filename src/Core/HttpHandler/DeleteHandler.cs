@@ -28,7 +28,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
 			{
 				if (fileInfo.Deleted == 1)
 				{
-					strFileID = "-1";
+					fileInfo = new ServerFileInfo { FileID = -1 };
 					ret = "0";
 					err = "1";
 					msg = "服务端文件已不存在，可能已被删除或者磁盘文件损坏，请联系管理员！";
@@ -69,7 +69,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                 }
                 else
                 {
-                    strFileID = "-1";
+                    fileInfo = new ServerFileInfo { FileID = -1 };
                     ret = "0";
                     err = "3";
                     msg = "无权限删除！";
@@ -79,7 +79,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
 			}
 			else
 			{
-				strFileID = "-1";
+				fileInfo = new ServerFileInfo { FileID = -1 };
 				ret = "0";
 				err = "3";
 				msg = "服务端文件已不存在，可能已被删除或者磁盘文件损坏，请联系管理员！";
@@ -113,6 +113,10 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                     sbFile.Append("<root Ret=\"" + strRet + "\" Err=\"" + strErr + "\" Msg=\"" + HttpUtility.HtmlEncode(strMsg) + "\">  ");
                     sbFile.Append("<data FileID=\"" + fileInfo.FileID + "\"  FileSize=\"" + fileInfo.FileSize + "\" OrigName=\"" + HttpUtility.HtmlEncode(fileInfo.OrigenalFileName) +
                      "\" CreateTime=\"" + fileInfo.CreateTime + "\" ModifiedTime=\"" + fileInfo.ModifyTime + "\" FileEncrypt=\"" + fileInfo.FileEncryptAlgo + "\" FileDesc=\"" + HttpUtility.HtmlEncode(fileInfo.FileDesc) + "\" FileUrl=\"" + fileUrl + "\"/>");
+                }
+                else
+                {
+                    sbFile.Append("<root>");
                 }
                 sbFile.Append("</root>");
 

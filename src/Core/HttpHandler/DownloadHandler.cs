@@ -94,6 +94,11 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
 					}
 
 					//下载文件
+					if (offset > 0)
+					{
+						context.Response.StatusCode = 206;
+						context.Response.AppendHeader("Content-Range", "bytes " + offset + "-" + (fileInfo.FileSize - 1) + "/" + fileInfo.FileSize);
+					}
 					context.Response.WriteFile(fileInfo.FileSavePathNameOnDisk, offset, fileInfo.FileSize - offset);
 
 					return;
@@ -192,26 +197,28 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                 //将文件内容写入响应输出流
                 const int bufLen = 16 << 13 << 1; // 256k;
                 byte[] buffer = new Byte[bufLen - 36];
-                FileStream iStream = File.OpenRead(filePathName);
-                long dataLengthToRead = iStream.Length;
-                long encSectionNo = 0;
-                BufferEncryptor gmEnc = new BufferEncryptor(gmKey, encSectionNo); // reset counter
-
-                while (dataLengthToRead > 0 && context.Response.IsClientConnected)
+                using (FileStream iStream = File.OpenRead(filePathName))
                 {
-                    System.Threading.Thread.SpinWait(200);
+                    long dataLengthToRead = iStream.Length;
+                    long encSectionNo = 0;
+                    BufferEncryptor gmEnc = new BufferEncryptor(BufferEncryptor.GetRealKey(gmKey, iStream.Length), encSectionNo); // reset counter
 
-                    int lenRead = iStream.Read(buffer, 0, Convert.ToInt32(bufLen - 36));
-                    if (lenRead > 0)
+                    while (dataLengthToRead > 0 && context.Response.IsClientConnected)
                     {
-                        if (isGMFile)
-                            gmEnc.DecryptBuffer(ref buffer, lenRead);
+                        System.Threading.Thread.SpinWait(200);
 
-                        encSectionNo += lenRead;
-                        context.Response.OutputStream.Write(buffer, 0, lenRead);
-                        context.Response.Flush(); //将头部信息和正文内容发送online
+                        int lenRead = iStream.Read(buffer, 0, Convert.ToInt32(bufLen - 36));
+                        if (lenRead > 0)
+                        {
+                            if (isGMFile)
+                                gmEnc.DecryptBuffer(ref buffer, lenRead);
 
-                        dataLengthToRead -= lenRead;
+                            encSectionNo += lenRead;
+                            context.Response.OutputStream.Write(buffer, 0, lenRead);
+                            context.Response.Flush(); //将头部信息和正文内容发送online
+
+                            dataLengthToRead -= lenRead;
+                        }
                     }
                 }
                 return "";

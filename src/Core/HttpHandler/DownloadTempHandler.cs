@@ -282,30 +282,32 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
 
                 byte[] buffer = new byte[262108];
                 //取得文件图象
-                FileStream iStream = File.OpenRead(filePath);
-                long dataToRead = iStream.Length;
-                // 实时加密解密的密文偏移量
-                var offset = (long)0;
-                BufferEncryptor encryptor = new BufferEncryptor(encKeyLen, offset);
-                while (dataToRead > 0 && context.Response.IsClientConnected)
+                using (FileStream iStream = File.OpenRead(filePath))
                 {
-                    Thread.SpinWait(200);
-                    // READ
-                    int bytesRead = iStream.Read(buffer, 0, Convert.ToInt32(buffer.Length));
-                    if (bytesRead > 0)
+                    long dataToRead = iStream.Length;
+                    // 实时加密解密的密文偏移量
+                    var offset = (long)0;
+                    BufferEncryptor encryptor = new BufferEncryptor(BufferEncryptor.GetRealKey(encKeyLen, iStream.Length), offset);
+                    while (dataToRead > 0 && context.Response.IsClientConnected)
                     {
-                        if (isEncFile)
+                        Thread.SpinWait(200);
+                        // READ
+                        int bytesRead = iStream.Read(buffer, 0, Convert.ToInt32(buffer.Length));
+                        if (bytesRead > 0)
                         {
-                            // DECRYPT
-                            encryptor.DecryptBuffer(ref buffer, bytesRead);
+                            if (isEncFile)
+                            {
+                                // DECRYPT
+                                encryptor.DecryptBuffer(ref buffer, bytesRead);
+                            }
+                            // write
+                            offset += bytesRead;
+
+                            context.Response.OutputStream.Write(buffer, 0, bytesRead);
+
+                            context.Response.Flush();
+                            dataToRead -= bytesRead;
                         }
-                        // write
-                        offset += bytesRead;
-
-                        context.Response.OutputStream.Write(buffer, 0, bytesRead);
-
-                        context.Response.Flush();
-                        dataToRead -= bytesRead;
                     }
                 }
                 return "";

@@ -65,7 +65,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
 			var _logFileInfo = serverFileInfo;
 			if (serverFileInfo.FileID < 1)
 			{
-				serverFileInfo.FileID = -1;
+				serverFileInfo = new ServerFileInfo { FileID = -1 };
 				ret = "0";
 				err = "2";
 				msg = "服务端文件不存在，请联系管理员！";
@@ -74,7 +74,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
 			}			
 			if (serverFileInfo.Deleted == 1)
 			{
-				serverFileInfo.FileID = -1;
+				serverFileInfo = new ServerFileInfo { FileID = -1 };
 				ret = "0";
 				err = "1";
 				msg = "服务端文件不存在，可能已被删除，请联系管理员！";
@@ -83,7 +83,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
 			}
 			if (serverFileInfo.UploadFinished == 0)
 			{
-				serverFileInfo.FileID = -1;
+				serverFileInfo = new ServerFileInfo { FileID = -1 };
 				ret = "0";
 				err = "2";
 				msg = "服务端文件不存在，可能已被删除或者磁盘文件损坏，请联系管理员！";
@@ -92,7 +92,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
 			}
 			if (viewGUID != serverFileInfo.ViewGUID)
 			{
-				serverFileInfo.FileID = -1;
+				serverFileInfo = new ServerFileInfo { FileID = -1 };
 				ret = "0";
 				err = "2";
 				msg = "无权限浏览！";

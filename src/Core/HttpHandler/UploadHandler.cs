@@ -32,6 +32,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
 
         private string CreateNewFile(HttpContext context, ref ServerFileInfo fileInfo, ref string ret, ref string err, ref string msg)
         {
+            FileStream fsSaveFile = null;
             try
             {
                 HttpPostedFile file = context.Request.Files[0];
@@ -41,7 +42,6 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                 {
                     Directory.CreateDirectory(saveDirPath);
                 }
-                FileStream fsSaveFile;
                 if (File.Exists(SavePath))
                 {
                     fsSaveFile = new FileStream(SavePath, FileMode.Truncate, FileAccess.Write, FileShare.None);
@@ -77,6 +77,10 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                     msg = e.Message.ToString();
                 }
             }
+            finally
+            {
+                if (fsSaveFile != null) fsSaveFile.Close();
+            }
             return "";
         }
 
@@ -85,6 +89,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
         private string SavePartFileData(HttpContext context, ServerFileInfo fileInfo, long PartPosition, ref string ret, ref string err, ref string msg)
         {
             HttpFileCollection files = context.Request.Files;
+            StreamWriter sw = null;
             try
             {
                 HttpPostedFile file = files[0];
@@ -94,7 +99,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                 {
                     Directory.CreateDirectory(saveDirPath);
                 }
-                StreamWriter sw = new StreamWriter(new FileStream(SavePath, FileMode.OpenOrCreate, FileAccess.Write));
+                sw = new StreamWriter(new FileStream(SavePath, FileMode.OpenOrCreate, FileAccess.Write));
                 int fileLength = file.ContentLength;
                 byte[] fileData = new byte[fileLength];
                 file.InputStream.Read(fileData, 0, fileLength);
@@ -139,6 +144,10 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                     // 返回具体的错误信息
                     msg = e.Message.ToString();
                 }
+            }
+            finally
+            {
+                if (sw != null) sw.Close();
             }
             return "";
         }

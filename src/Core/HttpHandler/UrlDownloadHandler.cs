@@ -296,6 +296,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
 
                 if (deleteAfterDownload) // 是否下载完成后删除服务器上的文件
                 {
+                    context.Response.Flush(); // WriteFile 在输出时才读取文件，先输出再删除
                     ServerFile serverFile = new ServerFile();
 
                     var ffrdValue = FileManager.Config["GTPFS_FileRealDelete"] ?? string.Empty;
