@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using VALRELIO.Services.AccessGate.Api;
 using VALRELIO.Services.FileService.Core.Client;
 using VALRELIO.Services.FileService.Core.DAL;
@@ -140,6 +142,48 @@ namespace VALRELIO.Services.FileService.Tests
             Assert.Equal(Host.Md5Hex(content), info.Data.ServerFileMD5);
 
             Assert.Throws<VALRELIOFileServiceClientException>(() => new DefaultFileServiceClient(new IpPort { IpAddress = "127.0.0.1", Port = 9 }, false));
+        }
+
+        /// <summary>The body that the walker sends, as a server on this machine receives it.</summary>
+        private static string PostAndCapture(Action<HttpUploadWalker> fill, out string contentType)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string root = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add(root);
+                listener.Start();
+                var walker = new HttpUploadWalker(new Uri(root + "upload"));
+                fill(walker);
+                Task sent = Task.Run(() => walker.GetResponse().Close());
+                HttpListenerContext received = listener.GetContext();
+                contentType = received.Request.ContentType;
+                string body = new StreamReader(received.Request.InputStream).ReadToEnd();
+                received.Response.Close();
+                sent.Wait();
+                return body;
+            }
+        }
+
+        [Fact]
+        public void UploadWalkerClosesTheMultipartBodyAndEncodesForms()
+        {
+            string contentType;
+            string body = PostAndCapture(walker =>
+            {
+                walker.Form.Add("a", "1");
+                walker.Files.Add(new HttpFile("f", "x.txt", new MemoryStream(Encoding.UTF8.GetBytes("X"))));
+                walker.Files.Add(new HttpFile("g", "y.txt", new MemoryStream(Encoding.UTF8.GetBytes("Y"))));
+            }, out contentType);
+            string boundary = "--" + contentType.Substring(contentType.IndexOf("boundary=") + 9);
+            string file = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: application/octet-stream\r\n\r\n{2}\r\n";
+            Assert.Equal(boundary + "\r\nContent-Disposition: form-data; name=\"a\"\r\n\r\n1\r\n"
+                + boundary + "\r\n" + string.Format(file, "f", "x.txt", "X")
+                + boundary + "\r\n" + string.Format(file, "g", "y.txt", "Y") + boundary + "--\r\n", body);
+
+            Assert.Equal("q=a+b%26c%3dd", PostAndCapture(walker => walker.Form.Add("q", "a b&c=d"), out contentType));
         }
 
         [Fact]

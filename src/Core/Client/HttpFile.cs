@@ -57,7 +57,7 @@ namespace VALRELIO.Services.FileService.Core.Client
 
             using (FileStream fileStream = new FileStream(FileName, FileMode.Open, FileAccess.Read))
             {
-                byte[] buffer = new byte[(int)fileStream.Length];
+                byte[] buffer = new byte[64 * 1024];
 
                 fileStream.Position = offset;
 
@@ -65,7 +65,11 @@ namespace VALRELIO.Services.FileService.Core.Client
 
                 while (written < length)
                 {
-                    int read = fileStream.Read(buffer, 0, buffer.Length);
+                    int read = fileStream.Read(buffer, 0, (int)Math.Min(buffer.Length, length - written));
+                    if (read == 0)
+                    {
+                        throw new EndOfStreamException();
+                    }
 
                     stream.Write(buffer, 0, read);
                     stream.Flush();

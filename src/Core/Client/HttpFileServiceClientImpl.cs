@@ -154,12 +154,14 @@ namespace VALRELIO.Services.FileService.Core.Client
             //发送到指定的文件服务器上
             string algo = AbstractFileServiceClient.PERMISSION_ALGO_3DES_RANDOM;
 
-            var httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-            var streamReader = new StreamReader(httpWebResponse.GetResponseStream(), _defaultEncoding);
+            using (var httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
+            {
+                var streamReader = new StreamReader(httpWebResponse.GetResponseStream(), _defaultEncoding);
 
-            string randomStrLine = streamReader.ReadToEnd();
+                string randomStrLine = streamReader.ReadToEnd();
 
-            return RandomStrToKey(algo,randomStrLine);
+                return RandomStrToKey(algo,randomStrLine);
+            }
         }
         #region 各种执行逻辑代码
         private static string GetHostDomain(Uri baseUri)
@@ -216,20 +218,18 @@ namespace VALRELIO.Services.FileService.Core.Client
 
 
 
-                var httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-
-
-
-                var streamReader = new StreamReader(httpWebResponse.GetResponseStream(), _defaultEncoding);
-                streamReader.ReadToEnd();
+                using (var httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
+                {
+                    var streamReader = new StreamReader(httpWebResponse.GetResponseStream(), _defaultEncoding);
+                    streamReader.ReadToEnd();
                 
                 
-                var cookies = httpWebResponse.Cookies;
+                    var cookies = httpWebResponse.Cookies;
 
-                var fileServerGuidValidatedCookie = cookies[HttpFileServiceClientImpl.FileServerGuidValidatedKey];
+                    var fileServerGuidValidatedCookie = cookies[HttpFileServiceClientImpl.FileServerGuidValidatedKey];
 
-                ret = (fileServerGuidValidatedCookie != null && fileServerGuidValidatedCookie.Value == "1");
-
+                    ret = (fileServerGuidValidatedCookie != null && fileServerGuidValidatedCookie.Value == "1");
+                }
             }
             catch (System.Net.WebException)
             {
@@ -283,22 +283,22 @@ namespace VALRELIO.Services.FileService.Core.Client
                 }
                 else
                 {
-                    var stream = DownloadFile(parameterInfo);
-
-                    string saveToDirectory;
-
-                    saveToDirectory = new System.IO.FileInfo(saveToFileName).DirectoryName;
-
-                    if (!System.IO.Directory.Exists(saveToDirectory))
+                    using (var stream = DownloadFile(parameterInfo))
                     {
-                        System.IO.Directory.CreateDirectory(saveToDirectory);
+                        string saveToDirectory;
+
+                        saveToDirectory = new System.IO.FileInfo(saveToFileName).DirectoryName;
+
+                        if (!System.IO.Directory.Exists(saveToDirectory))
+                        {
+                            System.IO.Directory.CreateDirectory(saveToDirectory);
+                        }
+
+                        using (var fileStream = System.IO.File.Create(saveToFileName))
+                        {
+                            stream.CopyTo(fileStream);
+                        }
                     }
-
-                    var fileStream = System.IO.File.Create(saveToFileName);
-
-                    stream.CopyTo(fileStream);
-
-                    fileStream.Close();
 
                     if (System.IO.File.Exists(saveToFileName))
                     {
@@ -354,14 +354,16 @@ namespace VALRELIO.Services.FileService.Core.Client
                     getInfoRelativeUrl, Act_GetPlatFileInfo, parameterInfo.Id, viewGuid, parameterInfo.GetTheDiskFileMD5 ? "1" : string.Empty, rndKey);
 
                 var httpWebRequest = CreateHttpWebRequest(_baseUri, relativeUrl);
-                var httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                var streamReader = new StreamReader(httpWebResponse.GetResponseStream(), _defaultEncoding);
+                using (var httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
+                {
+                    var streamReader = new StreamReader(httpWebResponse.GetResponseStream(), _defaultEncoding);
 
-                XmlSerializer serializer = _serializerFactory.CreateSerializer(typeof(GetFileInfoResult));
+                    XmlSerializer serializer = _serializerFactory.CreateSerializer(typeof(GetFileInfoResult));
 
-                GetFileInfoResult ret = (GetFileInfoResult)serializer.Deserialize(streamReader);
+                    GetFileInfoResult ret = (GetFileInfoResult)serializer.Deserialize(streamReader);
 
-                return ret;
+                    return ret;
+                }
             }
             catch (Exception ex)
             {
@@ -400,19 +402,18 @@ namespace VALRELIO.Services.FileService.Core.Client
             walker.Files.Add(new HttpFile(parameterInfo.FieldName, parameterInfo.FileName,parameterInfo.Stream));
 
 
-            HttpWebResponse response = walker.GetResponse();
-
-            
-
-            StreamReader streamReader = new StreamReader(response.GetResponseStream(), _defaultEncoding);
+            using (HttpWebResponse response = walker.GetResponse())
+            {
+                StreamReader streamReader = new StreamReader(response.GetResponseStream(), _defaultEncoding);
 
 
 
-            XmlSerializer serializer = _serializerFactory.CreateSerializer(typeof(UploadResult));
+                XmlSerializer serializer = _serializerFactory.CreateSerializer(typeof(UploadResult));
 
-            UploadResult ret = (UploadResult)serializer.Deserialize(streamReader);
+                UploadResult ret = (UploadResult)serializer.Deserialize(streamReader);
 
-            return ret;
+                return ret;
+            }
         }
 
 

@@ -144,7 +144,7 @@ namespace VALRELIO.Services.FileService.Core.Client
                 }
             }
 
-            byte[] endOfFile = Encoding.ASCII.GetBytes(newLine + "--" + boundary + newLine);
+            byte[] endOfFile = Encoding.ASCII.GetBytes(newLine);
 
             foreach (HttpFile file in files)
             {
@@ -167,16 +167,19 @@ namespace VALRELIO.Services.FileService.Core.Client
                 });
             }
 
+            byte[] endBoundary = Encoding.ASCII.GetBytes("--" + boundary + "--" + newLine);
+            contentLength += endBoundary.LongLength;
+            writers.Enqueue(stream => stream.Write(endBoundary, 0, endBoundary.Length));
+
             httpRequest.ContentLength = contentLength;
 
-            Stream requestStream = httpRequest.GetRequestStream();
-
-            while (writers.Count > 0)
+            using (Stream requestStream = httpRequest.GetRequestStream())
             {
-                writers.Dequeue()(requestStream);
+                while (writers.Count > 0)
+                {
+                    writers.Dequeue()(requestStream);
+                }
             }
-
-            requestStream.Close();
         }
 
         /// <summary>
@@ -194,18 +197,17 @@ namespace VALRELIO.Services.FileService.Core.Client
                 {
                     sb.Append("&");
                 }
-                sb.Append(form.GetKey(i)).Append("=").Append(form.Get(i));
+                sb.Append(System.Web.HttpUtility.UrlEncode(form.GetKey(i))).Append("=").Append(System.Web.HttpUtility.UrlEncode(form.Get(i)));
             }
 
             byte[] data = Encoding.UTF8.GetBytes(sb.ToString());
 
             httpRequest.ContentLength = data.LongLength;
 
-            Stream requestStream = httpRequest.GetRequestStream();
-
-            requestStream.Write(data, 0, data.Length);
-
-            requestStream.Close();
+            using (Stream requestStream = httpRequest.GetRequestStream())
+            {
+                requestStream.Write(data, 0, data.Length);
+            }
         }
 
         #endregion

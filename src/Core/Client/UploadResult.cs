@@ -187,7 +187,7 @@ namespace VALRELIO.Services.FileService.Core.Client
         {
             string rt = reader[attrName];
             if (!String.IsNullOrEmpty(rt))
-                return (T)Convert.ChangeType(rt, typeof(T));
+                return (T)Convert.ChangeType(rt, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
             else
                 return defaultValue;
         }
