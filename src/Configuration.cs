@@ -40,7 +40,7 @@ namespace VALRELIO.Services.FileService
         {
             get
             {
-                return 6001;
+                return ConstDefine.ALGORITHM_RANDOM_NUMBER;
             }
         }
         /// <summary>
@@ -50,7 +50,7 @@ namespace VALRELIO.Services.FileService
         {
             get
             {
-                return "0";
+                return ConstDefine.ALGORITHM_RANDOM_NUMBER_CONFIG_USE_FILE_NAME;
             }
         }
         /// <summary>
@@ -115,8 +115,8 @@ namespace VALRELIO.Services.FileService
                         && pathVALRELIOData.Parent.Parent.Parent != null)
                     {
                         DirectoryInfo pathVALRELIOHome = pathVALRELIOData.Parent.Parent.Parent;
-                        string filePathVALRELIOConfig = Path.Combine(pathVALRELIOHome.FullName, "valrelio.config");
-                        theFileStorageDirectoryOnProductionEnv = Path.Combine(pathVALRELIOHome.FullName, @"data\valrelio-default\FileStorage");
+                        string filePathVALRELIOConfig = Path.Combine(pathVALRELIOHome.FullName, ConstDefine.VALRELIO_CONFIG_FILENAME);
+                        theFileStorageDirectoryOnProductionEnv = Path.Combine(pathVALRELIOHome.FullName, ConstDefine.VALRELIO_FS_STORAGE_RELATIVE_DIR);
                         if (Directory.Exists(theFileStorageDirectoryOnProductionEnv) && File.Exists(filePathVALRELIOConfig))
                         {
                             // on Production environment," AND "is a Pre- installed system."
@@ -140,12 +140,12 @@ namespace VALRELIO.Services.FileService
                         // on Production environment
                         DirectoryInfo pathVALRELIOData = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
                         DirectoryInfo pathVALRELIOHome = pathVALRELIOData.Parent.Parent.Parent;
-                        _fileServerDefaultStorageFullDir = Path.Combine(pathVALRELIOHome.FullName, @"data\valrelio-default\FileStorage");
+                        _fileServerDefaultStorageFullDir = Path.Combine(pathVALRELIOHome.FullName, ConstDefine.VALRELIO_FS_STORAGE_RELATIVE_DIR);
                     }
                     else
                     {
                         // on Development environment
-                        _fileServerDefaultStorageFullDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"FileStorage");
+                        _fileServerDefaultStorageFullDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConstDefine.VALRELIO_FS_STORAGE);
                     }
                 }
                 return _fileServerDefaultStorageFullDir;
@@ -161,7 +161,7 @@ namespace VALRELIO.Services.FileService
                     && !string.IsNullOrEmpty(FileServerDefaultStorageFullDir))
                 {
                     _fileServerDefaultStorageDataFilesFullDir = Path.Combine(FileServerDefaultStorageFullDir
-                    , @"DataFiles");
+                    , ConstDefine.VALRELIO_FS_STORAGE_DATAFILES);
                 }
                 return _fileServerDefaultStorageDataFilesFullDir;
             }
@@ -175,7 +175,7 @@ namespace VALRELIO.Services.FileService
                     && !string.IsNullOrEmpty(FileServerDefaultStorageDataFilesFullDir))
                 {
                     _fileServerDefaultStorageDataFilesTempFullDir = Path.Combine(FileServerDefaultStorageDataFilesFullDir
-                    , @"Temp");
+                    , ConstDefine.VALRELIO_FS_STORAGE_DATAFILES_TEMP);
                 }
                 return _fileServerDefaultStorageDataFilesTempFullDir;
             }

@@ -48,7 +48,7 @@ namespace VALRELIO.Services.FileService
 
             // An empty or null namespace is stored as "VALRELIO". The storage directory is chosen
             // from the stored value.
-            fileInfo.AppNamespace = string.IsNullOrEmpty(appNamespace) ? "VALRELIO" : appNamespace;
+            fileInfo.AppNamespace = string.IsNullOrEmpty(appNamespace) ? ConstDefine.VALRELIO_FS_DEFAULT_APP_NAMESPACE : appNamespace;
             fileInfo.StorageDirID = SelectStorageDirID(fileInfo.AppNamespace);
 
             // Times are stored as OLE Automation dates, meaning days since 1899-12-30 as a double.
@@ -112,7 +112,7 @@ namespace VALRELIO.Services.FileService
 
             fileInfo.OrigenalFileName = System.IO.Path.GetFileName(postedFile.FileName);
 
-            fileInfo.AppNamespace = string.IsNullOrEmpty(appNamespace) ? "VALRELIO" : appNamespace;
+            fileInfo.AppNamespace = string.IsNullOrEmpty(appNamespace) ? ConstDefine.VALRELIO_FS_DEFAULT_APP_NAMESPACE : appNamespace;
             fileInfo.StorageDirID = SelectStorageDirID(fileInfo.AppNamespace);
 
             // A posted file has no timestamps of its own, so both times are taken from the local
@@ -176,7 +176,7 @@ namespace VALRELIO.Services.FileService
 
             fileInfo.OrigenalFileName = System.IO.Path.GetFileName(fileName);
 
-            fileInfo.AppNamespace = string.IsNullOrEmpty(appNamespace) ? "VALRELIO" : appNamespace;
+            fileInfo.AppNamespace = string.IsNullOrEmpty(appNamespace) ? ConstDefine.VALRELIO_FS_DEFAULT_APP_NAMESPACE : appNamespace;
             fileInfo.StorageDirID = SelectStorageDirID(fileInfo.AppNamespace);
 
             // A stream has no timestamps of its own, so both times are taken from the local clock.
@@ -511,7 +511,7 @@ namespace VALRELIO.Services.FileService
 
             var mimeMapsConfigSerializer = new System.Xml.Serialization.XmlSerializer(typeof(List<MimeMap>));
 
-            var defualtMimeMapFileName = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"Bin\Resource\System\VALRELIO.Services.FileService.MimeMaps.xml");
+            var defualtMimeMapFileName = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConstDefine.VALRELIO_FS_SYSTEM_MIME_MAP_FILE_PATH);
             // Without the default map file, an empty map is returned and the user map file is not
             // read at all.
             if (!System.IO.File.Exists(defualtMimeMapFileName))
@@ -524,7 +524,7 @@ namespace VALRELIO.Services.FileService
                 map.Add(mime.FileExtension.ToLower(), mime.MimeType);
             });
 
-            var customerMimeMapFileName = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"Bin\Resource\User\VALRELIO.Services.FileService.MimeMaps.xml");
+            var customerMimeMapFileName = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConstDefine.VALRELIO_FS_USER_MIME_MAP_FILE_PATH);
             if (System.IO.File.Exists(customerMimeMapFileName))
             {
                 var customMimeMaps = mimeMapsConfigSerializer.Deserialize(new System.IO.MemoryStream(System.IO.File.ReadAllBytes(customerMimeMapFileName))) as List<MimeMap>;
@@ -636,7 +636,7 @@ namespace VALRELIO.Services.FileService
             if (!string.IsNullOrEmpty(ret))
                 return ret;
             // A namespace with no storage mapping uses the "default" storage ID.
-            return "default";
+            return ConstDefine.VALRELIO_FS_FILE_STORAGE_ID_DEFAULT;
         }
 
         /// <summary>
@@ -742,7 +742,7 @@ namespace VALRELIO.Services.FileService
                 {
                     // A path without ":" always goes under the Temp folder of the default storage
                     // root.
-                    tail = Path.Combine("Temp", pathAtServer);
+                    tail = Path.Combine(ConstDefine.VALRELIO_FS_STORAGE_DATAFILES_TEMP, pathAtServer);
                 }
 
                 string result = Path.Combine(Configuration.FileServerDefaultStorageDataFilesFullDir, tail);
@@ -878,7 +878,7 @@ namespace VALRELIO.Services.FileService
                 //调整应用命名空间 会根据应用命名空间映射到指定的储存仓库
                 if (newFile.AppNamespace != newFileAppNamespace)
                 {
-                    newFile.AppNamespace = string.IsNullOrEmpty(newFileAppNamespace) ? "VALRELIO" : newFileAppNamespace;
+                    newFile.AppNamespace = string.IsNullOrEmpty(newFileAppNamespace) ? ConstDefine.VALRELIO_FS_DEFAULT_APP_NAMESPACE : newFileAppNamespace;
                     // An empty new namespace is stored as "VALRELIO". The storage lookup is made
                     // with the value as passed.
                     newFile.StorageDirID = SelectStorageDirID(newFileAppNamespace);

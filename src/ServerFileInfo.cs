@@ -102,7 +102,7 @@ namespace VALRELIO.Services.FileService
             if (!String.IsNullOrEmpty(this.FormDataEncryptAlgorithm))
             {
                 string algo = this.FormDataEncryptAlgorithm;
-                if (algo == "RSA3DES")
+                if (algo == ConstDefine.VALRELIO_FS_FORM_DATA_ENCRYPT_ALGORITHM_RSA3DES)
                 {
                     byte[] desKey = RSA.RSADecryptByteArray(this.FormDataEncryptKey, StringEncryptor.ServerPri);
 
@@ -157,11 +157,11 @@ namespace VALRELIO.Services.FileService
         }
         public bool TryEncryptServerResponseData()
         {
-            string reqSrvResEncrAlgo = "RSA3DES";
+            string reqSrvResEncrAlgo = ConstDefine.VALRELIO_FS_FORM_DATA_ENCRYPT_ALGORITHM_RSA3DES;
 
             if (!String.IsNullOrEmpty(reqSrvResEncrAlgo))
             {
-                if (reqSrvResEncrAlgo == "RSA3DES")
+                if (reqSrvResEncrAlgo == ConstDefine.VALRELIO_FS_FORM_DATA_ENCRYPT_ALGORITHM_RSA3DES)
                 {
                     byte[] desKey = new byte[32];
                     RSA.RandomBytes(desKey);

@@ -89,7 +89,7 @@ namespace VALRELIO.Services.FileService.Core.Client
                 bool ret = HttpFileServiceClientImpl.TestToFileService(port);
                 if (!ret)
                 {
-                    throw new VALRELIOFileServiceClientException("000001$NOT_FOUND_ALIVE_FILE_SERVICE", port);
+                    throw new VALRELIOFileServiceClientException(VALRELIOFileServiceClientErrorCode.NOT_FOUND_ALIVE_FILE_SERVICE, port);
                 }
                 _innerClient = new HttpFileServiceClientImpl(port);
                 

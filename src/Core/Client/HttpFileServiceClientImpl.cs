@@ -337,7 +337,7 @@ namespace VALRELIO.Services.FileService.Core.Client
                 string viewGuid = FileManager.GetFileViewGUID(parameterInfo.Id);
                 if (string.IsNullOrEmpty(viewGuid))
                 {
-                    throw new VALRELIOFileServiceClientException("000004$FILE_ID_NOT_EXIST");
+                    throw new VALRELIOFileServiceClientException(VALRELIOFileServiceClientErrorCode.FILE_ID_NOT_EXIST);
                 }
 
 

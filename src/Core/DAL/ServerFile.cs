@@ -51,7 +51,7 @@ namespace VALRELIO.Services.FileService.Core.DAL
                 p.AddWithValue("F_FILE_ORIGINAL_SIZE", DbType.Int64, info.OrigenalFileSize);
                 p.AddWithValue("F_FILE_ENCRYPT", DbType.Int32, info.FileEncryptAlgo);
 
-                if (info.FileEncryptAlgo == 6001)
+                if (info.FileEncryptAlgo == ConstDefine.ALGORITHM_RANDOM_NUMBER)
                 {
                     byte[] key = StringEncryptor.Int64To3DesKey(info.FileSize);
                     string encryptStr = RSA.Encrypt_3DES(info.FileEncryptParam, ref key, false);
@@ -226,7 +226,7 @@ namespace VALRELIO.Services.FileService.Core.DAL
             
             info.FileID = Convert.ToInt64(dr["F_FILE_ID"]);
             info.StorageDirID = dr["F_STORAGE_DIR_ID"].ToString();
-            info.AppNamespace = dr.IsDBNull("F_APP_NAMESPACE") ? "VALRELIO" : dr["F_APP_NAMESPACE"].ToString(); 
+            info.AppNamespace = dr.IsDBNull("F_APP_NAMESPACE") ? ConstDefine.VALRELIO_FS_DEFAULT_APP_NAMESPACE : dr["F_APP_NAMESPACE"].ToString(); 
             info.RandomPath = dr["F_RANDOM_PATH"].ToString();
             info.CreateTime = Convert.ToDouble(dr["F_CREATE_TIME"]);
             info.ModifyTime = Convert.ToDouble(dr["F_MODIFIED_TIME"]);
@@ -254,7 +254,7 @@ namespace VALRELIO.Services.FileService.Core.DAL
 
             info.FileVerStr = "";
 
-            if (info.FileEncryptAlgo == 6001)
+            if (info.FileEncryptAlgo == ConstDefine.ALGORITHM_RANDOM_NUMBER)
             {
                 byte[] key = StringEncryptor.Int64To3DesKey(info.FileSize);
                 info.FileEncryptParam = RSA.Decrypt_3DES(info.FileEncryptParam, key);

@@ -57,7 +57,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
 
             fileInfo.OrigenalFileName = Path.GetFileName(postedFile.FileName);//文件名称
 
-            fileInfo.AppNamespace = context.Request.Form["AppNamespace"] ?? "VALRELIO";
+            fileInfo.AppNamespace = context.Request.Form["AppNamespace"] ?? ConstDefine.VALRELIO_FS_DEFAULT_APP_NAMESPACE;
             fileInfo.StorageDirID = FileManager.SelectStorageDirID(fileInfo.AppNamespace);
 
             fileInfo.CreateTime = System.DateTime.Now.ToOADate();
@@ -184,7 +184,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                 ServerFile serverFile = new ServerFile();
 
                 string act = context.Request["act"];
-                if (act == "12")
+                if (act == ConstDefine.Act_PrepareBrowserUpload)
                 {
                     //生成K验证数据
                     string algo = context.Request["algo"];
@@ -194,7 +194,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                     context.Response.Write(rs);
                     return;
                 }
-                if (act == "11")
+                if (act == ConstDefine.Act_BrowserUpload)
                 {
                     //新建直接上传
                     //验证Key
@@ -205,7 +205,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                     }
 
                     //判断磁盘可用空间是否够用
-                    string appNS = context.Request["AppNamespace"] ?? "VALRELIO";
+                    string appNS = context.Request["AppNamespace"] ?? ConstDefine.VALRELIO_FS_DEFAULT_APP_NAMESPACE;
                     string storageDirID = FileManager.SelectStorageDirID(appNS);
                     string storagePath = FileManager.GetStorageDataFilesDirectory(storageDirID);
 

@@ -29,9 +29,9 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                 context.Response.Clear();
                 context.Response.ContentType = "application/octet-stream";
 
-                HttpCookie guidCookie = context.Request.Cookies["ServerGUID"];
-                HttpCookie authKeyCookie = context.Request.Cookies["AuthorizeKey"];
-                HttpCookie landIdCookie = context.Request.Cookies["LanguageID"];
+                HttpCookie guidCookie = context.Request.Cookies[ConstDefine.REQUEST_COOKIE_ServerGUID];
+                HttpCookie authKeyCookie = context.Request.Cookies[ConstDefine.REQUEST_COOKIE_AuthorizeKey];
+                HttpCookie landIdCookie = context.Request.Cookies[ConstDefine.REQUEST_COOKIE_LanguageID];
 
                 if (guidCookie == null || authKeyCookie == null || landIdCookie == null)
                 {
@@ -44,11 +44,11 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
 
                 //保存客户端访问的Url地址
                 string  clientRequestUrl = context.Request.Url.ToString();
-                var clientRequestUrlCookie = new HttpCookie("ClientRequestUrl", clientRequestUrl);
+                var clientRequestUrlCookie = new HttpCookie(ConstDefine.REPONSE_COOKIE_ClientRequestUrl, clientRequestUrl);
                 context.Response.Cookies.Add(clientRequestUrlCookie);
 
                 bool guidValid = Configuration.ValidateFileServerGUID(guidCookie.Value);
-                var guidValidateCookie = new HttpCookie("FileServerGuidValidated", guidValid ? "1" : "0");
+                var guidValidateCookie = new HttpCookie(ConstDefine.REPONSE_COOKIE_FileServerGuidValidated, guidValid ? "1" : "0");
                 context.Response.Cookies.Add(guidValidateCookie);
 
                 context.Response.Write("VALRELIO FileService 6.0");

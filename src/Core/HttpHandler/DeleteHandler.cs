@@ -107,7 +107,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                 sbFile.Append("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
                 ServerFileInfo fileInfo = new ServerFileInfo();
                 strAct = HttpContext.Current.Request.Form["act"];
-                if (strAct == "3")
+                if (strAct == ConstDefine.Act_DeleteFile)
                 {
                     DeleteFile(ref fileInfo, ref fileUrl, ref strRet, ref strErr, ref strMsg);
                     sbFile.Append("<root Ret=\"" + strRet + "\" Err=\"" + strErr + "\" Msg=\"" + HttpUtility.HtmlEncode(strMsg) + "\">  ");

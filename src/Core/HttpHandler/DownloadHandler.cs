@@ -136,7 +136,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
             try
             {
                 string filePathName = fileInfo.FileSavePathNameOnDisk;
-                bool isGMFile = fileInfo.FileEncryptAlgo == 6001;
+                bool isGMFile = fileInfo.FileEncryptAlgo == ConstDefine.ALGORITHM_RANDOM_NUMBER;
 
                 int gmKey = (!string.IsNullOrEmpty(fileInfo.FileEncryptParam)) ? int.Parse(fileInfo.FileEncryptParam) : -1;
                 if (!isGMFile || gmKey <= 0)

@@ -226,19 +226,19 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
 			try
 			{
 				String act = context.Request["act"] ?? string.Empty;
-				if (act == "17") // GET_FILEURL_RND_PARAM_CODE
+				if (act == ConstDefine.Act_GetPlatFileInfo_GetRndStr) // GET_FILEURL_RND_PARAM_CODE
 				{
 					_processGetPlatFileInfo_GetRndStr(context);
 				}
-				else if (act == "2") // GET_FILEINFO_CODE
+				else if (act == ConstDefine.Act_GetPlatFileInfo) // GET_FILEINFO_CODE
 				{
 					_processGetPlatFileInfo( context);
 				}
-				else if (act == "10") // PREPARE_UPLOAD_CODE
+				else if (act == ConstDefine.Act_PrepareUpload) // PREPARE_UPLOAD_CODE
 				{
 					_processPrepareUpload( context);
 				}
-				else if (act == "16") // XOA_FILECOPY_CODE
+				else if (act == ConstDefine.Act_PhysicalCopy) // XOA_FILECOPY_CODE
 				{
 					_processPhysicalCopy( context);
 				}

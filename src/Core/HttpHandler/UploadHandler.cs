@@ -244,7 +244,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                 Random objRand = new Random();
                 fileInfo.RandomPath = objRand.Next(127).ToString();
                 fileInfo.OrigenalFileName = context.Request.Form["OrigName"] ?? String.Empty;
-                fileInfo.AppNamespace = context.Request.Form["AppNamespace"] ?? "VALRELIO";
+                fileInfo.AppNamespace = context.Request.Form["AppNamespace"] ?? ConstDefine.VALRELIO_FS_DEFAULT_APP_NAMESPACE;
                 fileInfo.StorageDirID = FileManager.SelectStorageDirID(fileInfo.AppNamespace);
                 fileInfo.CreateTime = Convert.ToDouble(context.Request.Form["CreateTime"] ?? "0");
                 fileInfo.ModifyTime = Convert.ToDouble(context.Request.Form["ModifiedTime"] ?? "0");
@@ -328,7 +328,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                 ServerFileInfo fileInfo = new ServerFileInfo();
                 ServerFile objServerFile = new ServerFile();
                 act = context.Request["act"];
-                if (act == "1")
+                if (act == ConstDefine.Act_UploadFile)
                 {// 初始化上传，分块传输，该请求为第一个请求
 
                     string reqEncAlgorithm = context.Request["FormDataEncryptAlgorithm"];
@@ -337,7 +337,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                         throw new Exception("invalid request: form data must be encrypted");
                     }
 
-                    string appns = context.Request["AppNamespace"] ?? "VALRELIO";
+                    string appns = context.Request["AppNamespace"] ?? ConstDefine.VALRELIO_FS_DEFAULT_APP_NAMESPACE;
                     long freespace = FileManager.GetDiskFreeSpaceByAppNamespace(appns);
                     if (freespace >= 0)
                     {
@@ -388,7 +388,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                        System.Web.HttpUtility.HtmlEncode(fileInfo.FileDesc) + "\"/>");
                     sb.Append("</root>");
                 }
-                else if (act == "4")
+                else if (act == ConstDefine.Act_UploadNextPart)
                 {// 每传输单个文件分块，该请求达到服务器
                     ProcessUploadNextPart(context, ref fileInfo, ref ret, ref err, ref msg);
                     fileInfo.TryEncryptServerResponseData();

@@ -56,7 +56,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
 
                 String act = context.Request["act"] ?? string.Empty;
 
-                if (act == "13") // 按算法名称生成客户端生成下载地址的key
+                if (act == ConstDefine.Act_UrlDownload_GetRndStr) // 按算法名称生成客户端生成下载地址的key
                 {
                     #region 根据前端传来的加密算法，生成下载key
                     string algo = context.Request["algo"];
@@ -70,7 +70,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                     #endregion
                 }
 
-                if (act == "18")
+                if (act == ConstDefine.Act_UrlDownload_GetUrl)
                 {
                     /*
                      * 通过文件标识获取文件url下载绝对路径，之前是通过比传递的文件标识src更多的信息来完成文件url下载的，
@@ -94,7 +94,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                     #endregion
                 }
 
-                if (act == "9") // 按文件标识生成下载地址的key
+                if (act == ConstDefine.Act_UrlDownload_GetKey) // 按文件标识生成下载地址的key
                 {
                     string drand = Permission.CreateUrlDownloadKey(fileID, Configuration.FileServerDownloadPermissionKeyAlgo, 2); // 采用配置中指定的下载密钥算法
 
@@ -191,7 +191,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                 String savepath = "";
                 /***** Parameter Validation *****/
                 // Check if authorized
-                bool fileEncrypted = (fileInfo.FileEncryptAlgo == 6001);
+                bool fileEncrypted = (fileInfo.FileEncryptAlgo == ConstDefine.ALGORITHM_RANDOM_NUMBER);
 
                 int fileEncrypKey = String.IsNullOrEmpty(fileInfo.FileEncryptParam) ? -1 : int.Parse(fileInfo.FileEncryptParam); // 是否已加密并经验了Key
                 if (fileEncrypted && fileEncrypKey <= 0)

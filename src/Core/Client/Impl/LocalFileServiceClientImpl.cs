@@ -32,7 +32,7 @@ namespace VALRELIO.Services.FileService.Core.Client.Impl
                     }
                     else
                     {
-                        throw new VALRELIOFileServiceClientException("000002$STREAM_IS_NULL_AND_FILE_NOT_EXIST", parameterInfo.FileName); // STREAM_IS_NULL_AND_FILE_NOT_EXIST=参数中Stream为空且文件名在磁盘上也不存在，文件名：{0}
+                        throw new VALRELIOFileServiceClientException(VALRELIOFileServiceClientErrorCode.STREAM_IS_NULL_AND_FILE_NOT_EXIST, parameterInfo.FileName); // STREAM_IS_NULL_AND_FILE_NOT_EXIST=参数中Stream为空且文件名在磁盘上也不存在，文件名：{0}
                     }
                 }
 
@@ -122,14 +122,14 @@ namespace VALRELIO.Services.FileService.Core.Client.Impl
                 ServerFileInfo sFileInfo = FileManager.GetFileInformation(parameterInfo.Id, false);
                 if (sFileInfo != null && sFileInfo.FileID > 0)
                 {
-                    bool hasEncrypted = (sFileInfo.FileEncryptAlgo == 6001);
+                    bool hasEncrypted = (sFileInfo.FileEncryptAlgo == ConstDefine.ALGORITHM_RANDOM_NUMBER);
                     int encKey = String.IsNullOrEmpty(sFileInfo.FileEncryptParam) ? -1 : int.Parse(sFileInfo.FileEncryptParam); // 是否已加密并经验了Key
 
                     // 文件有加密，但不能解密
                     if (hasEncrypted && encKey <= 0)
                     {
                         // FILE_CAN_NOT_DECRYPT=文件指定为加密保存，但在保存文件到文件服务器时，该文件不可解密{0}         
-                        throw new VALRELIOFileServiceClientException("000006$FILE_CAN_NOT_DECRYPT", sFileInfo.FileEncryptAlgo); // 文件指定为加密保存，但在保存文件到文件服务器时，该文件不可解密
+                        throw new VALRELIOFileServiceClientException(VALRELIOFileServiceClientErrorCode.FILE_CAN_NOT_DECRYPT, sFileInfo.FileEncryptAlgo); // 文件指定为加密保存，但在保存文件到文件服务器时，该文件不可解密
                     }
 
                     string savedir = new FileInfo(saveToFileName).DirectoryName;
@@ -151,7 +151,7 @@ namespace VALRELIO.Services.FileService.Core.Client.Impl
                 else
                 {
                     // FILE_ID_NOT_EXIST=上传文件返回的标识[{0}]在文件服务器中不存在
-                    throw new VALRELIOFileServiceClientException("000004$FILE_ID_NOT_EXIST", parameterInfo.Id); // 如果下载文件的ID不存在，返回
+                    throw new VALRELIOFileServiceClientException(VALRELIOFileServiceClientErrorCode.FILE_ID_NOT_EXIST, parameterInfo.Id); // 如果下载文件的ID不存在，返回
                 }
 
                 if (File.Exists(saveToFileName))
