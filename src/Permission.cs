@@ -127,9 +127,9 @@ namespace VALRELIO.Services.FileService
                  _addRndStrToMemoryCache(rand, cacheKeyword, expireMinutes);
                  byte[] key2 = Convert.FromBase64String(PERMISSION_3DES_KEY_BASE64_ALOG_0601);
                  byte[] iv = new byte[32];
-                 string ecryptMd = RSA.Encrypt_3DES(rand, ref iv, true);
+                 string encryptedRand = RSA.Encrypt_3DES(rand, ref iv, true);
                  string key2_64 = RSA.Encrypt_3DES(Convert.ToBase64String(iv), ref key2, false);
-                 return _stdBase64ToMyUrlBase64(key2_64) + "|" + _stdBase64ToMyUrlBase64(ecryptMd);
+                 return _stdBase64ToMyUrlBase64(key2_64) + "|" + _stdBase64ToMyUrlBase64(encryptedRand);
              }
              else if (algo == PERMISSION_ALGO_FORMS_ATUH)
              {
@@ -159,8 +159,8 @@ namespace VALRELIO.Services.FileService
                  string rand = _makeRandomString();
                  _addRndStrToMemoryCache(rand, cacheKeyword, expireMinutes);
                  byte[] key2 = Convert.FromBase64String(PERMISSION_3DES_KEY_BASE64_ALOG_0601);
-                 string ecryptMd = RSA.Encrypt_3DES(rand, ref key2, false);
-                 return PERMISSION_ALGO_3DES_RANDOM + _stdBase64ToMyUrlBase64(ecryptMd);
+                 string encryptedRand = RSA.Encrypt_3DES(rand, ref key2, false);
+                 return PERMISSION_ALGO_3DES_RANDOM + _stdBase64ToMyUrlBase64(encryptedRand);
              }
              else if (algo == PERMISSION_ALGO_FORMS_ATUH)
              {

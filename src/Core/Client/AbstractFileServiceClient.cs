@@ -85,9 +85,9 @@ namespace VALRELIO.Services.FileService.Core.Client
             //step3解密
             string plain = RSA.Decrypt_3DES(msg_rnd, bytes_msg_key_plain);
 
-            string banzi = RSA.Encrypt_3DES(plain,ref _bytes3DesKey,false);
+            string encryptedRand = RSA.Encrypt_3DES(plain,ref _bytes3DesKey,false);
 
-            return algo + banzi;
+            return algo + encryptedRand;
         }
 
         protected static string MyUrlBase64ToStdBase64(string s)

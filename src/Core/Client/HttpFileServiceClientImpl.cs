@@ -16,7 +16,7 @@ namespace VALRELIO.Services.FileService.Core.Client
     /// </summary>
     class HttpFileServiceClientImpl : AbstractFileServiceClient
     {
-        private const string RaletiveConnectUrl = "/Services/FileService/connect.ashx";
+        private const string RelativeConnectUrl = "/Services/FileService/connect.ashx";
 
         public const string REQUEST_COOKIE_ServerGUID = "ServerGUID";
 
@@ -185,7 +185,7 @@ namespace VALRELIO.Services.FileService.Core.Client
                 //目标文件服务器IP地址
                 var baseUri = CreateBaseUri(port);
 
-                var httpWebRequest = CreateHttpWebRequest(baseUri, RaletiveConnectUrl);
+                var httpWebRequest = CreateHttpWebRequest(baseUri, RelativeConnectUrl);
 
                 var platID = AccessGateServiceProvider.Instance.PlatId;
 

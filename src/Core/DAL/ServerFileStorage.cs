@@ -19,11 +19,11 @@ namespace VALRELIO.Services.FileService.Core.DAL
         internal static String GetDataFilesDirectoryFromDb(string storageId)
         {
             // 若存在，返回文件库的存储，若不存在，返回null
-            string sqlTotalCount = String.Format(@"select F_STORAGE_PATH from T_FS_STORAGE where UPPER(F_STORAGE_ID)='{0}'", storageId.ToUpper().Replace("'", "''"));
-            DataSet dsTotalCount = VALRELIO.Services.GSqlWraper.LiteDB.ExecuteDataSet(sqlTotalCount, null, null, "default", null);
-            if (dsTotalCount.Tables[0].Rows.Count > 0 && !dsTotalCount.Tables[0].Rows[0].IsNull("F_STORAGE_PATH"))
+            string sqlStoragePath = String.Format(@"select F_STORAGE_PATH from T_FS_STORAGE where UPPER(F_STORAGE_ID)='{0}'", storageId.ToUpper().Replace("'", "''"));
+            DataSet dsStoragePath = VALRELIO.Services.GSqlWraper.LiteDB.ExecuteDataSet(sqlStoragePath, null, null, "default", null);
+            if (dsStoragePath.Tables[0].Rows.Count > 0 && !dsStoragePath.Tables[0].Rows[0].IsNull("F_STORAGE_PATH"))
             {
-                return dsTotalCount.Tables[0].Rows[0]["F_STORAGE_PATH"].ToString();
+                return dsStoragePath.Tables[0].Rows[0]["F_STORAGE_PATH"].ToString();
             }
             else
                 return null;
@@ -39,16 +39,16 @@ namespace VALRELIO.Services.FileService.Core.DAL
         internal static string SelectStorageIdByAppNamespaceFromDb(string appNamespace)
         {
             // 根据应用名从文件仓库映射关系表中查询文件仓库名
-            String sqlTotalCount = String.Format(@"select A.*, B.F_APP_NAMESPACE from T_FS_STORAGE A left join (select * from T_FS_STORAGE_APP where UPPER(F_APP_NAMESPACE)='{0}') B on A.F_STORAGE_ID=B.F_STORAGE_ID and A.F_STATUS=0", appNamespace.ToUpper().Replace("'", "''"));
+            String sqlStorageId = String.Format(@"select A.*, B.F_APP_NAMESPACE from T_FS_STORAGE A left join (select * from T_FS_STORAGE_APP where UPPER(F_APP_NAMESPACE)='{0}') B on A.F_STORAGE_ID=B.F_STORAGE_ID and A.F_STATUS=0", appNamespace.ToUpper().Replace("'", "''"));
 
-            DataSet dsTotalCount = VALRELIO.Services.GSqlWraper.LiteDB.ExecuteDataSet(sqlTotalCount, null, null, "default", null);
+            DataSet dsStorageId = VALRELIO.Services.GSqlWraper.LiteDB.ExecuteDataSet(sqlStorageId, null, null, "default", null);
 
-            if (dsTotalCount.Tables[0].Rows.Count == 1 && !dsTotalCount.Tables[0].Rows[0].IsNull("F_STORAGE_ID"))
+            if (dsStorageId.Tables[0].Rows.Count == 1 && !dsStorageId.Tables[0].Rows[0].IsNull("F_STORAGE_ID"))
             {
-                return dsTotalCount.Tables[0].Rows[0]["F_STORAGE_ID"].ToString();
+                return dsStorageId.Tables[0].Rows[0]["F_STORAGE_ID"].ToString();
             }
 
-            foreach (DataRow row in dsTotalCount.Tables[0].Rows)
+            foreach (DataRow row in dsStorageId.Tables[0].Rows)
             {
                 if (!row.IsNull("F_STORAGE_ID") && !row.IsNull("F_APP_NAMESPACE") && row["F_APP_NAMESPACE"].ToString().ToUpper() == appNamespace.ToUpper())
                 {

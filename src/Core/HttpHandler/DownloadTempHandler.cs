@@ -85,16 +85,16 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                     return;
                 }
                 //文件
-                var retakin = "file not found";
+                var errMsg = "file not found";
                 string key1 = context.Request["key"] ?? string.Empty;
                 if (string.IsNullOrEmpty(fileNameAtServer) || string.IsNullOrEmpty(pathAtServer))
                 {
-                    retakin = "file info not valid";
+                    errMsg = "file info not valid";
 
                 }
                 else if (!Permission.ValidateDownloadTempKey(fileFullPathNameOnDisk, key1))
                 {
-                    retakin = "not authorized";
+                    errMsg = "not authorized";
 
                 }
                 else
@@ -181,7 +181,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                     return;
                 }
                 context.Response.StatusCode = 404;
-                context.Response.Write(retakin);
+                context.Response.Write(errMsg);
             }
             catch (Exception ex)
             {
@@ -215,8 +215,8 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                 string filePath = fileInfo.FileSavePathNameOnDisk;
                 // 设置加密解密相关信息
                 var isEncFile = fileInfo.FileEncryptAlgo == ConstDefine.ALGORITHM_RANDOM_NUMBER;
-                var encKeyLen = !string.IsNullOrEmpty(fileInfo.FileEncryptParam) ? int.Parse(fileInfo.FileEncryptParam) : -1;
-                if (!isEncFile || encKeyLen <= 0)
+                var encKey = !string.IsNullOrEmpty(fileInfo.FileEncryptParam) ? int.Parse(fileInfo.FileEncryptParam) : -1;
+                if (!isEncFile || encKey <= 0)
                 {
                     throw new Exception("invalid key, algorithm may not vaild");
                 }
@@ -287,7 +287,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                     long dataToRead = iStream.Length;
                     // 实时加密解密的密文偏移量
                     var offset = (long)0;
-                    BufferEncryptor encryptor = new BufferEncryptor(BufferEncryptor.GetRealKey(encKeyLen, iStream.Length), offset);
+                    BufferEncryptor encryptor = new BufferEncryptor(BufferEncryptor.GetRealKey(encKey, iStream.Length), offset);
                     while (dataToRead > 0 && context.Response.IsClientConnected)
                     {
                         Thread.SpinWait(200);

@@ -341,8 +341,8 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                     long freespace = FileManager.GetDiskFreeSpaceByAppNamespace(appns);
                     if (freespace >= 0)
                     {
-                        long reqFZ = System.Convert.ToInt64(context.Request["FileSize"] ?? "-1");
-                        if (reqFZ + 8388608L > freespace)
+                        long reqFileSize = System.Convert.ToInt64(context.Request["FileSize"] ?? "-1");
+                        if (reqFileSize + 8388608L > freespace)
                         {// 可用存储空间不足
                             log.WriteTraceLog(LogLevel.Warning, "文件服务，文件上传:not enouth free disk space");
                         }

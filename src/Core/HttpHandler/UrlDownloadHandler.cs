@@ -60,11 +60,11 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                 {
                     #region 根据前端传来的加密算法，生成下载key
                     string algo = context.Request["algo"];
-                    string drand = Permission.CreateUrlDownloadRandomString(fileID, algo);
+                    string rndStr = Permission.CreateUrlDownloadRandomString(fileID, algo);
 
                     context.Response.Clear();
                     context.Response.ContentType = "text/plain";
-                    context.Response.Write(drand);
+                    context.Response.Write(rndStr);
 
                     return;
                     #endregion
@@ -96,11 +96,11 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
 
                 if (act == ConstDefine.Act_UrlDownload_GetKey) // 按文件标识生成下载地址的key
                 {
-                    string drand = Permission.CreateUrlDownloadKey(fileID, Configuration.FileServerDownloadPermissionKeyAlgo, 2); // 采用配置中指定的下载密钥算法
+                    string downloadKey = Permission.CreateUrlDownloadKey(fileID, Configuration.FileServerDownloadPermissionKeyAlgo, 2); // 采用配置中指定的下载密钥算法
 
                     context.Response.Clear();
                     context.Response.ContentType = "text/plain";
-                    context.Response.Write(drand);
+                    context.Response.Write(downloadKey);
 
                     return;
                 }
@@ -299,8 +299,8 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                     context.Response.Flush(); // WriteFile 在输出时才读取文件，先输出再删除
                     ServerFile serverFile = new ServerFile();
 
-                    var ffrdValue = FileManager.Config["GTPFS_FileRealDelete"] ?? string.Empty;
-                    if (ffrdValue == "1")
+                    var fileMustReallyDelete = FileManager.Config["GTPFS_FileRealDelete"] ?? string.Empty;
+                    if (fileMustReallyDelete == "1")
                     {
                         File.Delete(savepath);
                         serverFile.Delete(fileInfo.FileID);

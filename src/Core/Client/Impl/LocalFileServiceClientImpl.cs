@@ -19,11 +19,11 @@ namespace VALRELIO.Services.FileService.Core.Client.Impl
         protected override UploadResult UploadFile(UploadFileParameterInfo parameterInfo)
         {
             string uploadMsg;
-            bool bParamStreamNNull = (parameterInfo.Stream != null); // 是否参数中已指定了源流
+            bool bParamStreamNotNull = (parameterInfo.Stream != null); // 是否参数中已指定了源流
             try
             {
                 // 若参数中未指定流，则尝试用 fileName 生成流
-                if (bParamStreamNNull == false)
+                if (bParamStreamNotNull == false)
                 {
                     if (File.Exists(parameterInfo.FileName))
                     {
@@ -61,7 +61,7 @@ namespace VALRELIO.Services.FileService.Core.Client.Impl
             finally
             {
                 // 上传完成后，关闭源流
-                if (bParamStreamNNull == false)
+                if (bParamStreamNotNull == false)
                 {
                     if (parameterInfo.Stream != null)
                         parameterInfo.Stream.Close();
@@ -79,9 +79,9 @@ namespace VALRELIO.Services.FileService.Core.Client.Impl
         /// <returns>包含随机密钥在内的下载key</returns>
         protected override string GetDownloadRandomKey(long fileId)
         {
-            String drand = (Permission.CreateUrlDownloadKey(fileId, PERMISSION_ALGO_3DES_RANDOM, 2)); // 3DES加密后的密钥
-            drand = AbstractFileServiceClient.MyStdBase64ToUrlBase64(drand);
-            return drand;
+            String downloadKey = (Permission.CreateUrlDownloadKey(fileId, PERMISSION_ALGO_3DES_RANDOM, 2)); // 3DES加密后的密钥
+            downloadKey = AbstractFileServiceClient.MyStdBase64ToUrlBase64(downloadKey);
+            return downloadKey;
         }
 
 
