@@ -11,11 +11,9 @@ namespace VALRELIO.Services.FileService
         private Int64 _globalPosition;
         public static int GetRealKey(int key, Int64 fileSize)
         {
-            Int64 lngMax = 2147483647;
-            if ((key + fileSize) <= lngMax)
+            if ((key + fileSize) <= int.MaxValue)
             {
-                int iKeyNew = int.Parse(fileSize.ToString()) + key;
-                return iKeyNew;
+                return Convert.ToInt32(fileSize) + key;
             }
             return key;
         }
@@ -42,37 +40,35 @@ namespace VALRELIO.Services.FileService
 
         public void DecryptBuffer(ref byte[] buffer, int size)
         {
-            int i = 0;
             if (size <= 0 || buffer.Length < size)
             {
                 return;
             }
-            for (i = 0; i < size; i++)
+            for (int i = 0; i < size; i++)
             {
                 _globalPosition++;
                 if ((_globalPosition - 1) % MAX_DATAPACK_SIZE == 0)
                 {
                     _randSeq = new RandomSequence(_key, RANDOM_RANGE);
                 }
-                buffer[i] = Convert.ToByte(buffer[i] ^ (_randSeq.Next()));
+                buffer[i] = (byte)(buffer[i] ^ _randSeq.Next());
             }
         }
 
         public void EncryptBuffer(ref byte[] buffer, int size)
         {
-            int i = 0;
             if (size <= 0 || buffer.Length < size)
             {
                 return;
             }
-            for (i = 0; i < size; i++)
+            for (int i = 0; i < size; i++)
             {
                 _globalPosition++;
                 if ((_globalPosition - 1) % MAX_DATAPACK_SIZE == 0)
                 {
                     _randSeq = new RandomSequence(_key, RANDOM_RANGE);
                 }
-                buffer[i] = Convert.ToByte(buffer[i] ^ (_randSeq.Next()));
+                buffer[i] = (byte)(buffer[i] ^ _randSeq.Next());
             }
         }
     }

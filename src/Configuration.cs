@@ -28,8 +28,7 @@ namespace VALRELIO.Services.FileService
         private static String _getFileConfigValue(string configkey)
         {
             // web.config & app.config --> ConfigurationManager.AppSettings
-            string _config = ConfigurationManager.AppSettings[configkey];            
-            return _config ?? "";
+            return ConfigurationManager.AppSettings[configkey] ?? "";
         }
 
         /// <summary>
@@ -209,7 +208,6 @@ namespace VALRELIO.Services.FileService
                 {
                     // 开发环境，优先使用 web.config 配置文件中设置的web根路径，
                     // 如果没有设置，自动获取当前网站服务器根路径
-                    HttpContext context = HttpContext.Current;
                     // only development environment
                     string fileServerFullWebRootURL = ConfigurationManager.AppSettings["GTPFS_FileServer_WebRootURL"];
                     if (string.IsNullOrEmpty(fileServerFullWebRootURL))

@@ -27,12 +27,7 @@ namespace VALRELIO.Services.FileService
         /// <returns>附件信息列表</returns>
         public List<ServerFileAttachmentInfo> GetFileAttachmentList(string tableName, string tableKey)
         {
-            List<ServerFileAttachmentInfo> testlist = ServerFileAttachment.GetFileAttachmentInfo(tableName, tableKey);
-            if (testlist != null)
-            {
-                return testlist;
-            }
-            return null;
+            return ServerFileAttachment.GetFileAttachmentInfo(tableName, tableKey);
         }
 
         /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime;
 using System.Threading;
 
 namespace VALRELIO.Services.FileService
@@ -22,8 +21,7 @@ namespace VALRELIO.Services.FileService
             {
                 fsOut = new System.IO.FileStream(encryptedFile, System.IO.FileMode.Create, System.IO.FileAccess.Write);
 
-                byte[] bBuffer;
-                bBuffer = new byte[MAX_DATAPACK_SIZE * 4];
+                byte[] bBuffer = new byte[MAX_DATAPACK_SIZE * 4];
                 fsIn = System.IO.File.OpenRead(inputFile);
                 Int64 fileSize = fsIn.Length;
                 Int64 lngRead = 0;
@@ -32,7 +30,7 @@ namespace VALRELIO.Services.FileService
                 while (fileSize > 0)
                 {
                     Thread.SpinWait(200);
-                    int nRead = fsIn.Read(bBuffer, 0, Convert.ToInt32(bBuffer.Length));
+                    int nRead = fsIn.Read(bBuffer, 0, bBuffer.Length);
                     if (nRead > 0)
                     {
                         encryptor.EncryptBuffer(ref bBuffer, nRead);
@@ -57,8 +55,7 @@ namespace VALRELIO.Services.FileService
             {
                 fsOut = new System.IO.FileStream(decryptedFile, System.IO.FileMode.Create, System.IO.FileAccess.Write);
 
-                byte[] bBuffer;
-                bBuffer = new byte[MAX_DATAPACK_SIZE * 4];
+                byte[] bBuffer = new byte[MAX_DATAPACK_SIZE * 4];
                 fsIn = System.IO.File.OpenRead(inputFile);
                 Int64 fileSize = fsIn.Length;
                 Int64 lngRead = 0;
@@ -67,7 +64,7 @@ namespace VALRELIO.Services.FileService
                 while (fileSize > 0)
                 {
                     Thread.SpinWait(200);
-                    int nRead = fsIn.Read(bBuffer, 0, Convert.ToInt32(bBuffer.Length));
+                    int nRead = fsIn.Read(bBuffer, 0, bBuffer.Length);
                     if (nRead > 0)
                     {
                         decryptor.DecryptBuffer(ref bBuffer, nRead);

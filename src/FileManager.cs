@@ -597,8 +597,7 @@ namespace VALRELIO.Services.FileService
                 if (string.IsNullOrEmpty(ver))
                     return string.Empty;
 
-                string cls = " ";
-                ver = ver.Replace(cls, string.Empty);
+                ver = ver.Replace(" ", string.Empty);
                 ver = ver.Replace(",", ".");
 
                 return ver;
@@ -827,7 +826,6 @@ namespace VALRELIO.Services.FileService
             string newDesc, string newExtentAttr, out string failMessage)
         {
             string existFilePathName = "";
-            ServerFile serverFile = new ServerFile();
 
             
             ServerFileInfo oldFile;

@@ -100,8 +100,7 @@ namespace VALRELIO.Services.FileService
              try
              {
                  byte[] key2 = Convert.FromBase64String(PERMISSION_3DES_KEY_BASE64_ALOG_0601);
-                 string key = RSA.Decrypt_3DES(cipherBase64, key2);
-                 return key;
+                 return RSA.Decrypt_3DES(cipherBase64, key2);
              }
              catch
              {

@@ -18,7 +18,7 @@ namespace VALRELIO.Services.FileService
             l1 = _randSeed * SEED_NUMBER;
             l1++;
             _randSeed = l1;
-            l2 = Convert.ToInt32(Convert.ToInt64(l1) * Convert.ToInt64(_randRange) >> 32);
+            l2 = (int)((long)l1 * _randRange >> 32);
             if (l2 < 0)
             {
                 l2 = _randRange + l2;

@@ -81,8 +81,7 @@ namespace VALRELIO.Services.FileService
                 {
                     string storageDir = FileManager.GetStorageDataFilesDirectory(this.StorageDirID);
                     string appDir = this.AppPath + System.IO.Path.DirectorySeparatorChar + RandomPath;
-                    string ret = Path.Combine(storageDir, appDir);
-                    return ret;
+                    return Path.Combine(storageDir, appDir);
                 }
                 else
 
@@ -108,44 +107,44 @@ namespace VALRELIO.Services.FileService
 
                     if (!String.IsNullOrEmpty(this.FileEncryptParam))
                     {
-                        this.FileEncryptParam = RSA.Decrypt_3DES(this.FileEncryptParam, desKey); ;
+                        this.FileEncryptParam = RSA.Decrypt_3DES(this.FileEncryptParam, desKey);
                     }
                     if (!String.IsNullOrEmpty(this.ServerFileNameID))
                     {
-                        this.ServerFileNameID = RSA.Decrypt_3DES(this.ServerFileNameID, desKey); ;
+                        this.ServerFileNameID = RSA.Decrypt_3DES(this.ServerFileNameID, desKey);
                     }
 
                     if (!String.IsNullOrEmpty(this.OrigenalFileName))
                     {
-                        this.OrigenalFileName = RSA.Decrypt_3DES(this.OrigenalFileName, desKey); ;
+                        this.OrigenalFileName = RSA.Decrypt_3DES(this.OrigenalFileName, desKey);
                     }
 
                     if (!String.IsNullOrEmpty(this.EditGUID))
                     {
-                        this.EditGUID = RSA.Decrypt_3DES(this.EditGUID, desKey); ;
+                        this.EditGUID = RSA.Decrypt_3DES(this.EditGUID, desKey);
                     }
                     if (!String.IsNullOrEmpty(this.ViewGUID))
                     {
-                        this.ViewGUID = RSA.Decrypt_3DES(this.ViewGUID, desKey); ;
+                        this.ViewGUID = RSA.Decrypt_3DES(this.ViewGUID, desKey);
                     }
 
                     if (!String.IsNullOrEmpty(this.EncryptCustomAlgo))
                     {
-                        this.EncryptCustomAlgo = RSA.Decrypt_3DES(this.EncryptCustomAlgo, desKey); ;
+                        this.EncryptCustomAlgo = RSA.Decrypt_3DES(this.EncryptCustomAlgo, desKey);
                     }
                     if (!String.IsNullOrEmpty(this.EncryptCustomAlgoParam))
                     {
-                        this.EncryptCustomAlgoParam = RSA.Decrypt_3DES(this.EncryptCustomAlgoParam, desKey); ;
+                        this.EncryptCustomAlgoParam = RSA.Decrypt_3DES(this.EncryptCustomAlgoParam, desKey);
                     }
 
                     if (!String.IsNullOrEmpty(this.FileDesc))
                     {
-                        this.FileDesc = RSA.Decrypt_3DES(this.FileDesc, desKey); ;
+                        this.FileDesc = RSA.Decrypt_3DES(this.FileDesc, desKey);
                     }
 
                     if (!String.IsNullOrEmpty(this.FileExtendAttribute))
                     {
-                        this.FileExtendAttribute = RSA.Decrypt_3DES(this.FileExtendAttribute, desKey); ;
+                        this.FileExtendAttribute = RSA.Decrypt_3DES(this.FileExtendAttribute, desKey);
                     }
                 }
             }
@@ -180,44 +179,44 @@ namespace VALRELIO.Services.FileService
 
                     if (!String.IsNullOrEmpty(this.FileEncryptParam))
                     {
-                        this.FileEncryptParam = RSA.Encrypt_3DES(this.FileEncryptParam, ref desKey, false); ;
+                        this.FileEncryptParam = RSA.Encrypt_3DES(this.FileEncryptParam, ref desKey, false);
                     }
                     if (!String.IsNullOrEmpty(this.ServerFileNameID))
                     {
-                        this.ServerFileNameID = RSA.Encrypt_3DES(this.ServerFileNameID, ref desKey, false); ;
+                        this.ServerFileNameID = RSA.Encrypt_3DES(this.ServerFileNameID, ref desKey, false);
                     }
 
                     if (!String.IsNullOrEmpty(this.OrigenalFileName))
                     {
-                        this.OrigenalFileName = RSA.Encrypt_3DES(this.OrigenalFileName, ref desKey, false); ;
+                        this.OrigenalFileName = RSA.Encrypt_3DES(this.OrigenalFileName, ref desKey, false);
                     }
 
                     if (!String.IsNullOrEmpty(this.EditGUID))
                     {
-                        this.EditGUID = RSA.Encrypt_3DES(this.EditGUID, ref desKey, false); ;
+                        this.EditGUID = RSA.Encrypt_3DES(this.EditGUID, ref desKey, false);
                     }
                     if (!String.IsNullOrEmpty(this.ViewGUID))
                     {
-                        this.ViewGUID = RSA.Encrypt_3DES(this.ViewGUID, ref desKey, false); ;
+                        this.ViewGUID = RSA.Encrypt_3DES(this.ViewGUID, ref desKey, false);
                     }
 
                     if (!String.IsNullOrEmpty(this.EncryptCustomAlgo))
                     {
-                        this.EncryptCustomAlgo = RSA.Encrypt_3DES(this.EncryptCustomAlgo, ref desKey, false); ;
+                        this.EncryptCustomAlgo = RSA.Encrypt_3DES(this.EncryptCustomAlgo, ref desKey, false);
                     }
                     if (!String.IsNullOrEmpty(this.EncryptCustomAlgoParam))
                     {
-                        this.EncryptCustomAlgoParam = RSA.Encrypt_3DES(this.EncryptCustomAlgoParam, ref desKey, false); ;
+                        this.EncryptCustomAlgoParam = RSA.Encrypt_3DES(this.EncryptCustomAlgoParam, ref desKey, false);
                     }
 
                     if (!String.IsNullOrEmpty(this.FileDesc))
                     {
-                        this.FileDesc = RSA.Encrypt_3DES(this.FileDesc, ref desKey, false); ;
+                        this.FileDesc = RSA.Encrypt_3DES(this.FileDesc, ref desKey, false);
                     }
 
                     if (!String.IsNullOrEmpty(this.FileExtendAttribute))
                     {
-                        this.FileExtendAttribute = RSA.Encrypt_3DES(this.FileExtendAttribute, ref desKey, false); ;
+                        this.FileExtendAttribute = RSA.Encrypt_3DES(this.FileExtendAttribute, ref desKey, false);
                     }
                     return true;
                 }

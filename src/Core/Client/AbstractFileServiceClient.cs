@@ -113,9 +113,7 @@ namespace VALRELIO.Services.FileService.Core.Client
                 sb.Append("&del=").Append(1).Append("&EditGuid=").Append(parameterInfo.EditGuid);
             }
 
-            string ret = sb.ToString();
-
-            return ret;
+            return sb.ToString();
         }
 
         protected virtual GetFileInfoResult GetFileInformation(GetFileInfoParameterInfo parameterInfo)

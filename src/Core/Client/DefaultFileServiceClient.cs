@@ -111,9 +111,7 @@ namespace VALRELIO.Services.FileService.Core.Client
             {
                 var uri= System.Web.HttpContext.Current.Request.Url;
 
-                string ret= uri.GetLeftPart(UriPartial.Authority) + relativeUrl;
-
-                return ret;
+                return uri.GetLeftPart(UriPartial.Authority) + relativeUrl;
             }
             else
             {

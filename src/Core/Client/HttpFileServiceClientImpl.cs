@@ -258,7 +258,6 @@ namespace VALRELIO.Services.FileService.Core.Client
             var httpWebRequest = CreateHttpWebRequest(_baseUri, relativeUrl);
 
             var httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-            httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
 
 
             var stream = httpWebResponse.GetResponseStream();

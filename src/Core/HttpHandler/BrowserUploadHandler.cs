@@ -91,7 +91,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
             {
                 //ret,err,msg已经在调用函数里赋值
                 return;
-            };
+            }
 
 
             //如果上传完成，但是请求服务器目录未生成文件， 则报告错误
@@ -230,7 +230,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                         fileInfo.FileID = -1;
                         ret = "0";
                         err = "1";
-                        msg = "无法生成新的文件ID"; ;
+                        msg = "无法生成新的文件ID";
 
                         strBuilder.Append("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
                         strBuilder.Append("<root Ret=\"" + ret + "\" Err=\"" + err + "\" Msg=\"" + msg + "\">  ");

@@ -63,7 +63,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                         strFileID = "-1";
                         ret = "0";
                         err = "3";
-                        msg = ex.Message.ToString();
+                        msg = ex.Message;
                         _log.WriteExceptionLog(ex, m => m("文件服务 文件删除:DeleteHandler.DeleteFile exception：fileID={0}, fileName={1}", _errorFileInfo.FileID, _errorFileInfo.FileSavePathNameOnDisk));
                     }
                 }

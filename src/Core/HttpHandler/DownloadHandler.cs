@@ -207,7 +207,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                     {
                         System.Threading.Thread.SpinWait(200);
 
-                        int lenRead = iStream.Read(buffer, 0, Convert.ToInt32(bufLen - 36));
+                        int lenRead = iStream.Read(buffer, 0, bufLen - 36);
                         if (lenRead > 0)
                         {
                             if (isGMFile)

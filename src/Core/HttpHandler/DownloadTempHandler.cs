@@ -286,13 +286,13 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                 {
                     long dataToRead = iStream.Length;
                     // 实时加密解密的密文偏移量
-                    var offset = (long)0;
+                    long offset = 0;
                     BufferEncryptor encryptor = new BufferEncryptor(BufferEncryptor.GetRealKey(encKey, iStream.Length), offset);
                     while (dataToRead > 0 && context.Response.IsClientConnected)
                     {
                         Thread.SpinWait(200);
                         // READ
-                        int bytesRead = iStream.Read(buffer, 0, Convert.ToInt32(buffer.Length));
+                        int bytesRead = iStream.Read(buffer, 0, buffer.Length);
                         if (bytesRead > 0)
                         {
                             if (isEncFile)

@@ -74,7 +74,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                 else
                 {
                     // 返回具体的错误信息
-                    msg = e.Message.ToString();
+                    msg = e.Message;
                 }
             }
             finally
@@ -142,7 +142,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                 else
                 {
                     // 返回具体的错误信息
-                    msg = e.Message.ToString();
+                    msg = e.Message;
                 }
             }
             finally
@@ -206,7 +206,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                 VALRELIOLogManager.GetLogger(typeof(UploadHandler)).WriteExceptionLog(e, m => m("文件服务,文件上传 ProcessUploadNextPart exception:fileID={0}", fileInfoBackup.FileID));
                 ret = "0";
                 err = "1";
-                msg = e.Message.ToString();
+                msg = e.Message;
             }
         }
 
@@ -217,7 +217,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
 
             try
             {
-                fileInfo.IsUploadTemp = (context.Request.Form["IsUploadTemp"] ?? String.Empty) == "1" ? true : false;
+                fileInfo.IsUploadTemp = (context.Request.Form["IsUploadTemp"] ?? String.Empty) == "1";
                 fileInfo.UploadTempSavePath = context.Request.Form["UploadTempSavePath"] ?? String.Empty;
                 string serverFileName = context.Request.Form["UploadTempSaveName"];
                 if (fileInfo.IsUploadTemp)
@@ -302,7 +302,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                 fileInfo.FileID = -1;
                 ret = "0";
                 err = "1";
-                msg = e.Message.ToString();
+                msg = e.Message;
                 log.WriteExceptionLog(e, m => m("文件服务,文件上传 ProcessUploadFirstPart exception:fileID={0}", fileInfoBackup.FileID));
                 return;
             }

@@ -276,7 +276,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                         while (leftLen > 0)
                         {
                             Thread.SpinWait(200);
-                            Int32 readlen = f.Read(buffer, 0, Convert.ToInt32(262108));// 读取最小缓冲大小的缓冲
+                            Int32 readlen = f.Read(buffer, 0, buffer.Length);// 读取最小缓冲大小的缓冲
                             if (readlen > 0)
                             {
                                 encryptor.DecryptBuffer(ref buffer, readlen);

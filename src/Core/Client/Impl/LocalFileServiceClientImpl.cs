@@ -79,7 +79,7 @@ namespace VALRELIO.Services.FileService.Core.Client.Impl
         /// <returns>包含随机密钥在内的下载key</returns>
         protected override string GetDownloadRandomKey(long fileId)
         {
-            String downloadKey = (Permission.CreateUrlDownloadKey(fileId, PERMISSION_ALGO_3DES_RANDOM, 2)); // 3DES加密后的密钥
+            String downloadKey = Permission.CreateUrlDownloadKey(fileId, PERMISSION_ALGO_3DES_RANDOM, 2); // 3DES加密后的密钥
             downloadKey = AbstractFileServiceClient.MyStdBase64ToUrlBase64(downloadKey);
             return downloadKey;
         }
