@@ -72,7 +72,7 @@ namespace VALRELIO.Services.FileService
                     if (IsDevelopmentEnvioment)
                     {
                         // on Development environment
-                        _fileServerDownloadPermissionKeyAlgo = "0600";
+                        _fileServerDownloadPermissionKeyAlgo = Permission.PERMISSION_ALGO_DEBUG;
                     }
                     else
                     {
@@ -80,7 +80,7 @@ namespace VALRELIO.Services.FileService
                         _fileServerDownloadPermissionKeyAlgo = _getFileConfigValue("GTPFS_FileServer_DownloadPermissionKeyAlgo");
                         if (string.IsNullOrEmpty(_fileServerDownloadPermissionKeyAlgo))
                         {
-                            _fileServerDownloadPermissionKeyAlgo = "0602";
+                            _fileServerDownloadPermissionKeyAlgo = Permission.PERMISSION_ALGO_FORMS_ATUH;
                         }
                     }
                 }

@@ -24,7 +24,7 @@ namespace VALRELIO.Services.FileService
          }
          internal static string CreateDownloadTempKey(string filePathName, string algo,int expireMinutes = 2)
          {
-             return CreatePerssionKey(algo, "DownloadTemp_" + filePathName, expireMinutes);
+             return CreatePermissionKey(algo, "DownloadTemp_" + filePathName, expireMinutes);
          }
 
          internal static bool ValidateDownloadTempKey(string filePathName, string key)
@@ -46,7 +46,7 @@ namespace VALRELIO.Services.FileService
 
          public static string CreateUrlDownloadKey(long fileID, string algo,int expireMinutes = 2)
          {
-             return CreatePerssionKey(algo,"UrlDownload_" + fileID.ToString(), expireMinutes);
+             return CreatePermissionKey(algo,"UrlDownload_" + fileID.ToString(), expireMinutes);
          }
 
          internal static bool ValidateUrlDownloadKey(long fileID,string key)
@@ -61,7 +61,7 @@ namespace VALRELIO.Services.FileService
 
          internal static string CreateBrowserUploadKey(string algo, int expireMinutes = 2)
          {
-             return CreatePerssionKey(algo, "BrowserUpload", expireMinutes);
+             return CreatePermissionKey(algo, "BrowserUpload", expireMinutes);
          }
 
          internal static bool ValidateBrowserUploadKey(string key)
@@ -151,7 +151,7 @@ namespace VALRELIO.Services.FileService
              return string.Empty;
          }
 
-         private static string CreatePerssionKey(string algo, string cacheKeyword = "", int expireMinutes = 2)
+         private static string CreatePermissionKey(string algo, string cacheKeyword = "", int expireMinutes = 2)
          {
              if (string.IsNullOrEmpty(algo) || algo == PERMISSION_ALGO_3DES_RANDOM)
              {

@@ -222,7 +222,7 @@ namespace VALRELIO.Services.FileService.Core.DAL
             info.FileID =Convert.ToInt64( dr["F_FILE_ID"]);
             info.TableName = dr["F_TABLE_NAME"].ToString();
             info.TableKey = dr["F_TABLE_KEY"].ToString();
-            info.AppNamespace = dr.IsDBNull("F_APP_NAMESPACE") ? "VALRELIO" : dr["F_APP_NAMESPACE"].ToString();
+            info.AppNamespace = dr.IsDBNull("F_APP_NAMESPACE") ? ConstDefine.VALRELIO_FS_DEFAULT_APP_NAMESPACE : dr["F_APP_NAMESPACE"].ToString();
             info.FileSize = Convert.ToInt64(dr["F_FILE_SIZE"]);
             info.FileDesc = dr["F_FILE_DESC"].ToString();
             info.FileName = dr["F_FILE_ORIGINAL_NAME"].ToString();

@@ -17,9 +17,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
 
         private bool ProcessCommand(ref ServerFileInfo fileInfo, ref string ret, ref string err, ref string msg)
         {
-            bool result=true;
-
-            return result;
+            return true;
         }
 
         public void ProcessRequest(HttpContext context)

@@ -195,7 +195,7 @@ namespace VALRELIO.Services.FileService.Core.HttpHandler
                 context.Response.AppendHeader("Content-Disposition", "attachment;filename=\"" + fName + "\"");
 
                 //将文件内容写入响应输出流
-                const int bufLen = 16 << 13 << 1; // 256k;
+                const int bufLen = 256 * 1024;
                 byte[] buffer = new Byte[bufLen - 36];
                 using (FileStream iStream = File.OpenRead(filePathName))
                 {
